@@ -222,7 +222,7 @@ public sealed class Cloud
             ["kopf"] = cloud,
             ["eintraege"] = new JsonArray(),
             ["cloud"] = new JsonObject { ["adresse"] = adresse, ["benutzer"] = benutzer,
-                ["seit"] = 0, ["verbunden"] = Zeit.Jetzt },
+                ["seit"] = 0L, ["verbunden"] = Zeit.Jetzt },
         };
         // The local document is replaced by an empty one under the server's key. The full sync
         // that follows fills it from the server.
@@ -261,7 +261,7 @@ public sealed class Cloud
                 // Without a server, entries marked deleted have nothing left to wait for. The rest
                 // get rev 0, so a later connection treats them as never uploaded.
                 if ((bool?)ov["geloescht"] == true) tresor.Roh.Remove(ov);
-                else { ov["rev"] = 0; ov.Remove("aktion"); ov["lokal"] = false; }
+                else { ov["rev"] = 0L; ov.Remove("aktion"); ov["lokal"] = false; }
             }
         }
         tresor.Entschluesseln();

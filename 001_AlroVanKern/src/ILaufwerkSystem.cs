@@ -20,5 +20,5 @@ public interface ILaufwerkSystem
     bool AnmeldungSchreiben(string ziel, string benutzer, string passwort);
 
     /// Alle verbundenen Laufwerke mit ihrem Ziel.
-    List<(string buchstabe, string pfad)> AlleVerbundenen();
+    List<(string Buchstabe, string Pfad)> AlleVerbundenen();
 }

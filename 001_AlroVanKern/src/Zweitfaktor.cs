@@ -20,9 +20,9 @@ public sealed class Zweitfaktor
     /// Both conditions are needed: Aus clears the secret, and a file with the switch on but no
     /// secret must not count as active.
     /// </summary>
-    public bool Aktiv => datei.Schalter("an") && datei.Text("geheim") != "";
+    public bool Aktiv => datei.Schalter("an", false) && datei.Text("geheim") != "";
     public string Konto => datei.Text("konto");
-    public long Seit => datei.Zahl("seit");
+    public long Seit => datei.Lesen()["seit"] is JsonValue v && v.TryGetValue<long>(out var n) ? n : 0;
 
     /// <summary>
     /// RFC 4648 Base32 without '=' padding; 20 bytes are 160 bits, which give exactly 32 characters
