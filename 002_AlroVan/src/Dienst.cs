@@ -325,7 +325,7 @@ sealed partial class Dienst : IDisposable
             return;
         }
         var liste = (kand.Count > 0 ? kand : Tresor.Alle()
-                .Select(x => new AlroVan.Kern.Treffer.Kandidat(x.id, (string)x.e["name"]! ?? "", (string)x.e["benutzer"]! ?? "", 0))
+                .Select(x => new AlroVan.Kern.Treffer.Kandidat(x.Id, (string)x.Klartext["name"]! ?? "", (string)x.Klartext["benutzer"]! ?? "", 0))
                 .OrderBy(k => k.Name).Take(0))
             .Select(k => (id: k.Id, name: k.Name, benutzer: k.Benutzer)).ToList();
         // With no matching entry, a hint offers to create one for this window or to open the
@@ -375,7 +375,7 @@ sealed partial class Dienst : IDisposable
     static string TotpCode(JsObj e)
     {
         // A missing or unusable TOTP secret yields an empty code instead of an exception.
-        try { var s = (string?)e["totp"]; return s is { Length: > 0 } ? AlroVan.Kern.Krypto.Totp(s).Code : ""; }
+        try { var s = (string?)e["totp"]; return s is { Length: > 0 } ? AlroVan.Kern.Krypto.Totp(s).code : ""; }
         catch { return ""; }
     }
 
