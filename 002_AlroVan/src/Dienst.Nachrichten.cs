@@ -611,8 +611,9 @@ internal sealed partial class Dienst
     /// Die zweite Taste: das Fenster vorne merken und die Suche zeigen; gesperrt erst entsperren.
     public void SchnellsucheTaste()
     {
+        // Steht das eigene Fenster vorne, gilt das zuletzt benutzte fremde.
         var vorne = Tippen.GetForegroundWindow();
-        if (vorne != host.Fenster) schnellFenster = vorne;
+        schnellFenster = vorne != host.Fenster ? vorne : LetztesFremdes;
         if (!Tresor.Offen)
         {
             schnellWartet = true;
