@@ -11,4 +11,23 @@ public class ZweitfaktorTests
         Assert.True(z.Aktiv);
         Assert.InRange(z.Seit, Zeit.Jetzt - 60, Zeit.Jetzt);
     }
+
+    [Fact]
+    public void Ein_benutzter_Code_gilt_nicht_noch_einmal_und_Aus_schaltet_ab()
+    {
+        var o = Hilfe.Ordner();
+        var z = new Zweitfaktor(o);
+        Assert.False(z.Bestaetigen("123456", "anna"));   // nichts begonnen
+        var (geheim, adresse) = z.Beginnen("anna");
+        Assert.Equal(Krypto.Totp(geheim).code, Krypto.Totp(adresse).code);
+        var code = Krypto.Totp(geheim).code;
+        Assert.True(z.Bestaetigen(code, "anna"));
+        Assert.False(z.Pruefen(code));                     // schon beim Einrichten benutzt
+        var naechster = Krypto.Totp(geheim, DateTimeOffset.UtcNow.AddSeconds(30)).code;
+        Assert.True(new Zweitfaktor(o).Pruefen(naechster));
+        Assert.False(new Zweitfaktor(o).Pruefen(naechster)); // auch nach einem Neustart
+        new Zweitfaktor(o).Aus();
+        Assert.False(new Zweitfaktor(o).Aktiv);
+        Assert.True(new Zweitfaktor(o).Pruefen(""));
+    }
 }
