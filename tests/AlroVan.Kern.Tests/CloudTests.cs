@@ -125,7 +125,7 @@ public class CloudTests(CloudServer server) : IClassFixture<CloudServer>
         var (ok, fehler, login, token, endpunkt) = await Cloud.LoginStarten(server.Adresse);
         Assert.True(ok, fehler);
         // Vor der Anmeldung im Browser wartet LoginAbwarten, bis es abgebrochen wird.
-        using (var kurz = new CancellationTokenSource(300))
+        using (var kurz = new CancellationTokenSource(1000))
             Assert.False((await Cloud.LoginAbwarten(endpunkt, token, kurz.Token)).ok);
 
         using var browser = new HttpClient();
