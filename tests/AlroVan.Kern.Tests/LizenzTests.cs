@@ -37,14 +37,15 @@ public class LizenzTests : IDisposable
     }
 
     [Fact]
-    public void Abgelaufene_Probezeit_verweigert_auch_nach_dem_Loeschen_der_Datei()
+    public void Abgelaufene_Probezeit_verweigert_auch_mit_neuem_Beginn_in_der_Datei()
     {
         var alt = VorTagen(15);
         Schreiben(new JsonObject { ["testBeginn"] = alt });
         var l = new Lizenz(o);
         Assert.Equal(("abgelaufen", false), Art(l.Zustand()));
         Assert.Equal(0, (int)l.Zustand()["testRest"]!);
-        File.Delete(Datei);
+        // Der aeltere Zeuge (hier die Registrierung) gilt und wird zurueckgeschrieben.
+        Schreiben(new JsonObject { ["testBeginn"] = VorTagen(0) });
         Assert.False(l.Darf());
         Assert.Equal(alt, (string?)Gelesen()["testBeginn"]);
     }

@@ -158,14 +158,18 @@ public class TresorTests(TresorVorlage v) : IClassFixture<TresorVorlage>
     [Fact]
     public void Sicherung_schreiben_pruefen_einspielen()
     {
+        var andere = new Tresor(Hilfe.Ordner());
+        andere.Anlegen("anderes-passwort");
+        andere.Speichern(new JsonObject { ["name"] = "aus der Sicherung" });
+        var datei = andere.SicherungNach(Hilfe.Ordner());
+        Assert.Equal((true, 1, ""), Tresor.SicherungPruefen(datei, "anderes-passwort"));
         var t = v.Kopie(out var o);
-        t.Speichern(new JsonObject { ["name"] = "vorher" });
-        var datei = t.SicherungNach(Path.Combine(o, "ziel"));
-        var nachher = t.Speichern(new JsonObject { ["name"] = "nachher" });
-        Assert.Equal((true, 1, ""), Tresor.SicherungPruefen(datei, Pw));
-        Assert.True(t.SicherungEinspielen(datei, Pw));
-        Assert.Equal("vorher", Assert.Single(t.Liste()).Name);
-        Assert.Null(t.Holen(nachher));
+        var hier = t.Speichern(new JsonObject { ["name"] = "hier" });
+        Assert.True(t.SicherungEinspielen(datei, "anderes-passwort"));
+        Assert.Equal("aus der Sicherung", Assert.Single(t.Liste()).Name);
+        Assert.Null(t.Holen(hier));
+        // Ab jetzt gilt das Passwort der Sicherung.
+        Assert.True(new Tresor(o).PasswortPruefen("anderes-passwort"));
     }
 
     [Fact]
