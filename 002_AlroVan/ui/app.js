@@ -1,11 +1,11 @@
 'use strict';
-// Die Seite: hinaus {id, m, p}, herein Antworten {id, ok, d | fehler} und Ereignisse {e, d}.
-// Texte: t(deutsch, englisch), oder ein Paar [deutsch, englisch] für T().
+// Hinaus {id, m, p}; herein Antworten {id, ok, d | fehler} und Ereignisse {e, d}.
+// Texte: t(deutsch, englisch) oder ein Paar [deutsch, englisch] für T().
 
 const W = window.chrome && window.chrome.webview;
 const S = {
 	start: {}, einst: {}, offen: false, ansicht: 'eintraege', ordner: '*', suche: '', wahl: null,
-	liste: [], papierkorb: [], nachher: [], fuer: '', el: {}, uhr: 0, upd: {},
+	liste: [], papierkorb: [], nachher: [], fuer: '', el: {}, uhr: 0, upd: {}, regung: Date.now(),
 	gen: { art: 'zeichen', laenge: 20, gross: true, klein: true, ziffern: true, zeichen: true, aehnlicheMeiden: true, anzahl: 5, trenner: '-', ziffer: true },
 };
 const t = (de, en) => (S.einst.sprache === 'en' ? en : de);
@@ -50,7 +50,6 @@ const FEHLER = {
 	rechte: ['Keine Berechtigung.', 'Permission denied.'],
 	passwort: ['Falsches Passwort.', 'Wrong password.'],
 	code: ['Falscher Code.', 'Wrong code.'],
-	kein_tresor: ['Kein Tresor in der Cloud.', 'No vault in the cloud.'],
 	nicht_erreichbar: ['Server nicht erreichbar.', 'Server not reachable.'],
 };
 const fehlerText = f => (FEHLER[f] ? T(FEHLER[f]) : f || '?');
@@ -63,7 +62,7 @@ const neuesPw = (a, b) => (a.length < 8 ? fehlerText('kurz') : a !== b ? verschi
 const los = f => async (...a) => {
 	const b = a[0] && a[0].currentTarget, knopf = b && b.tagName === 'BUTTON';
 	if (knopf) b.disabled = true;
-	try { await f(...a); } catch (x) { if (!x.gezeigt) { console.error(x); note(String(x.message || x), true); } } finally { if (knopf) b.disabled = false; }
+	try { await f(...a); } catch (x) { if (!x.gezeigt) note(String(x.message || x), true); } finally { if (knopf) b.disabled = false; }
 };
 // h('tag#id.klasse', {attribute}?, ...kinder)
 function h(tag, a, ...kinder) {
@@ -195,9 +194,10 @@ function menueZu(id) {
 	S.menue = null;
 	if (id != null) rufe('fenster.textMenueWahl', { id }).catch(() => {});
 }
-document.addEventListener('mousedown', e => { if (S.menue && !S.menue.contains(e.target)) menueZu(-1); });
+document.addEventListener('mousedown', e => { S.regung = Date.now(); if (S.menue && !S.menue.contains(e.target)) menueZu(-1); });
 window.addEventListener('blur', () => menueZu(-1));
 document.addEventListener('keydown', e => {
+	S.regung = Date.now();
 	if (e.key === 'Escape') {
 		if (S.menue) return menueZu(-1);
 		const m = [...document.querySelectorAll('.schleier')].pop();
@@ -289,7 +289,7 @@ async function entsperrt() {
 }
 
 // Lizenz: die Seite zeigt den Zustand des Programms.
-const LIZENZ = { master: 'Master licence', lizenziert: 'Licensed', test: 'Trial', pruefung: 'Check due: go online', ungueltig: 'Invalid: enter the token again', abgelaufen: 'Trial expired' };
+const LIZENZ = { master: 'Master licence', lizenziert: 'Licensed', test: 'Trial', pruefung: 'Check due', ungueltig: 'Invalid token', abgelaufen: 'Trial expired' };
 const lizenzText = (z = {}) => (S.einst.sprache === 'en' && LIZENZ[z.art] ? LIZENZ[z.art] + (z.art === 'test' ? `: ${z.testRest} days` : '') : z.text || '–');
 function lizenzZeile() {
 	const z = (S.start.lizenz || {}).zustand || {};
@@ -468,7 +468,9 @@ function editorZeichnen(e, id, altTotp) {
 		sek = r ? r.rest : 30;
 		rest.textContent = r ? sek + ' s' : '';
 	};
-	if (login) { S.uhr = setInterval(() => { if (--sek <= 0) totp(); else if (rest.textContent) rest.textContent = sek + ' s'; }, 1000); totp(); }
+	// Ohne Eingabe seit 2 min ruht der Code: jede Nachricht hielte den Tresor offen.
+	const tick = () => (Date.now() - S.regung < 12e4 ? totp() : (code.textContent = rest.textContent = ''));
+	if (login) { S.uhr = setInterval(() => { if (--sek <= 0) tick(); else if (rest.textContent) rest.textContent = sek + ' s'; }, 1000); totp(); }
 	const fbox = h('div'), abox = h('div');
 	e.felder = e.felder || [];
 	const felderZeichnen = () => fuell(fbox, ...e.felder.map((f, n) => h('div.feldzeile',
@@ -549,7 +551,7 @@ V.generator = () => {
 	box.onchange = e => { if (e.target.tagName === 'SELECT') bauen(); los(erzeugen)(); };
 	bauen();
 	setTimeout(los(erzeugen));
-	return seite(['Passwort-Generator', 'Password generator'], teil(null, h('div.ergebnis', aus, st), box,
+	return seite('Generator', teil(null, h('div.ergebnis', aus, st), box,
 		reihe(B(['Neu erzeugen', 'Generate again'], erzeugen, 'haupt'))));
 };
 
@@ -665,7 +667,7 @@ async function lwBearbeiten(d = {}) {
 		['tresorId', ['Anmeldung aus dem Tresor', 'Sign-in from the vault'], 'wahl', [['', ['– die Angaben hier –', '– the details here –']],
 			...S.liste.filter(k => k.art === 'login').map(k => [k.id, k.name + (k.benutzer ? ` (${k.benutzer})` : '')])]],
 		['benutzer', BEN], ['passwort', d.hatPasswort ? ['Passwort (leer = bleibt)', 'Password (empty = unchanged)'] : PW, 'pw'], ['aktiv', ['Aktiv', 'Active'], 'an'],
-	], o, null, x => (x.pfad.trim() ? '' : t('Bitte die Freigabe angeben.', 'Please enter the share.')));
+	], o, null, x => (x.pfad.trim() ? '' : t('Freigabe fehlt.', 'Share missing.')));
 	if (!w) return;
 	await tu('laufwerk.speichern', { laufwerk: d.id ? { ...w, id: d.id } : w });
 	await lwHolen();
@@ -689,7 +691,7 @@ V.windows = () => {
 		const w = await frage(a.ziel ? a.name : ['Neue Windows-Anmeldeinformation', 'New Windows credential'], [
 			['ziel', ['Ziel (Server oder Adresse)', 'Target (server or address)']], ['benutzer', BEN], ['passwort', PW, 'pw'],
 			['typ', ['Art', 'Type'], 'wahl', [['1', ['Allgemein', 'Generic']], ['2', ['Windows / Domäne', 'Windows / domain']]]],
-		], { ziel: a.ziel || '', benutzer: a.benutzer || '', typ: String(a.typ || 1) }, null, x => (x.ziel.trim() ? '' : t('Bitte ein Ziel angeben.', 'Please enter a target.')));
+		], { ziel: a.ziel || '', benutzer: a.benutzer || '', typ: String(a.typ || 1) }, null, x => (x.ziel.trim() ? '' : t('Ziel fehlt.', 'Target missing.')));
 		if (!w) return;
 		if (!(await tu('windows.schreiben', { ...w, typ: Number(w.typ) })).ok) note('✕', true);
 		await holen();
