@@ -161,7 +161,8 @@ internal sealed partial class Dienst
             case "eintrag.totp":
             {
                 Offen();
-                var s = (string?)Tresor.Holen(S(p, "id"))?["totp"] ?? S(p, "totp");
+                // Ein mitgegebenes Geheimnis (noch nicht gespeichert) geht vor.
+                var s = S(p, "totp") is { Length: > 0 } t ? t : (string?)Tresor.Holen(S(p, "id"))?["totp"] ?? "";
                 var (code, rest, periode) = Krypto.Totp(s);
                 return new { code, rest, periode };
             }
@@ -263,16 +264,19 @@ internal sealed partial class Dienst
             // ---- Import
             case "import.datei":
             {
+                Offen();
                 var pfad = await host.DateiWaehlen("CSV, JSON, KeePass XML|*.csv;*.json;*.xml;*.txt");
                 if (pfad == null) return null;
                 var erg = Import.Datei(pfad);
                 return Vorschau(erg.Eintraege, erg.Format, erg.Uebersprungen);
             }
             case "import.migration":
+                Offen();
                 return Vorschau(AuthMigration.Lesen(S(p, "text")), "Authenticator", 0);
             case "import.windows":
             {
                 // Nur die lesbaren; mit "ziele" nur die genannten (etwa aus dem Ereignis "wache").
+                Offen();
                 var ziele = (p["ziele"] as JsonArray)?.Select(z => (string?)z).ToHashSet();
                 var liste = new List<JsonObject>();
                 foreach (var a in Anmeldeinfo.Liste().Where(a => a.PasswortLesbar && (ziele == null || ziele.Contains(a.Ziel))))
@@ -337,6 +341,7 @@ internal sealed partial class Dienst
             }
             case "sicherung.einspielen":
             {
+                Offen();
                 if (!Tresor.SicherungEinspielen(S(p, "datei"), S(p, "passwort"))) return new { ok = false };
                 NachEntsperren();
                 CloudBald();
@@ -373,6 +378,7 @@ internal sealed partial class Dienst
                 Schnell.PinSetzen(Tresor.SchluesselKopie(), S(p, "pin"));
                 return new { pin = true, pinLaenge = Schnell.PinLaenge };
             case "pin.aus":
+                Offen();
                 Schnell.PinAus();
                 return new { pin = false };
             case "hello.an":
@@ -382,6 +388,7 @@ internal sealed partial class Dienst
                 Schnell.HelloSetzen(Tresor.SchluesselKopie());
                 return new { hello = true };
             case "hello.aus":
+                Offen();
                 Schnell.HelloAus();
                 return new { hello = false };
             case "zweitfaktor.beginnen":
@@ -517,6 +524,7 @@ internal sealed partial class Dienst
 
             // ---- Windows-Anmeldeinformationen
             case "windows":
+                Offen();
                 return Anmeldeinfo.Liste().Select(a => new
                 {
                     ziel = a.Ziel, name = WinName(a.Ziel), typ = (int)a.Typ, typName = Anmeldeinfo.TypName(a.Typ, En),
@@ -526,8 +534,10 @@ internal sealed partial class Dienst
                 Offen();
                 return new { passwort = Anmeldeinfo.Passwort(S(p, "ziel"), (Anmeldeinfo.Art)I(p, "typ", 1)) };
             case "windows.schreiben":
+                Offen();
                 return new { ok = Anmeldeinfo.Schreiben(S(p, "ziel"), S(p, "benutzer"), S(p, "passwort"), (Anmeldeinfo.Art)I(p, "typ", 1)) };
             case "windows.loeschen":
+                Offen();
                 return new { ok = Anmeldeinfo.Loeschen(S(p, "ziel"), (Anmeldeinfo.Art)I(p, "typ", 1)) };
         }
         throw new ArgumentException("unbekannt: " + m);
