@@ -525,11 +525,7 @@ internal sealed partial class Dienst
             // ---- Windows-Anmeldeinformationen
             case "windows":
                 Offen();
-                return Anmeldeinfo.Liste().Select(a => new
-                {
-                    ziel = a.Ziel, name = WinName(a.Ziel), typ = (int)a.Typ, typName = Anmeldeinfo.TypName(a.Typ, En),
-                    benutzer = a.Benutzer, kommentar = a.Kommentar, geschrieben = a.Geschrieben.ToString("o"), lesbar = a.PasswortLesbar,
-                });
+                return Anmeldeinfo.Liste().Select(WinEintrag);
             case "windows.passwort":
                 Offen();
                 return new { passwort = Anmeldeinfo.Passwort(S(p, "ziel"), (Anmeldeinfo.Art)I(p, "typ", 1)) };
@@ -571,6 +567,13 @@ internal sealed partial class Dienst
             vorschau = eintraege.Select(e => new { art = (string?)e["art"] ?? "login", name = (string?)e["name"] ?? "", benutzer = (string?)e["benutzer"] ?? "", url = (string?)e["url"] ?? "", ordner = (string?)e["ordner"] ?? "" }),
         };
     }
+
+    /// Eine Windows-Anmeldeinformation, wie die Seite sie zeigt.
+    private object WinEintrag(Anmeldeinfo.Eintrag a) => new
+    {
+        ziel = a.Ziel, name = WinName(a.Ziel), typ = (int)a.Typ, typName = Anmeldeinfo.TypName(a.Typ, En),
+        benutzer = a.Benutzer, kommentar = a.Kommentar, geschrieben = a.Geschrieben.ToString("o"), lesbar = a.PasswortLesbar,
+    };
 
     /// Ein Eintrag, wie ihn der Sicherheitscheck auflistet.
     private static object Eintrag((string, JsonObject) x, string? info) => new
@@ -660,7 +663,7 @@ internal sealed partial class Dienst
         {
             var neu = Wache.Neue();
             if (neu.Count > 0)
-                Ereignis("wache", new { liste = neu.Select(a => new { ziel = a.Ziel, name = WinName(a.Ziel), typ = (int)a.Typ, typName = Anmeldeinfo.TypName(a.Typ, En), benutzer = a.Benutzer, lesbar = a.PasswortLesbar }) });
+                Ereignis("wache", new { liste = neu.Select(WinEintrag) });
             // Hat ein Browser-Update die Sperre zurückgenommen, wird sie neu gesetzt.
             if (Einst.Schalter("browserSchutz", false) && !BrowserSchutzAn()) BrowserSchutz(true);
         }
