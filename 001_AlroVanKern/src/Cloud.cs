@@ -285,15 +285,30 @@ public sealed class Cloud
         {
             Status = "laeuft";
             // Erst den Tresor-Kopf prüfen – wurde er auf dem Server neu aufgesetzt,
-            // übernehmen wir dessen Schlüsseldaten.
+            // übernehmen wir dessen Schlüsseldaten. Wurden sie hier geändert (Passwort,
+            // Wiederherstellungscode), gehen sie zuerst hoch.
             var (skopf, kopf) = await Senden(Anfrage(HttpMethod.Get, "/tresor"));
             if (skopf == 401) return Fehler("anmeldung");
             if (skopf != 200 || kopf is not JsonObject ckopf) return Fehler("nicht_erreichbar");
+            if ((bool?)tresor.Kopf["lokalGeaendert"] == true)
+            {
+                var neu = new JsonObject();
+                lock (tresor.Sperre)
+                    foreach (var f in new[] { "kdf", "salz", "iter", "schluessel", "wiederherstellung" })
+                        if (tresor.Kopf[f] != null) neu[f] = tresor.Kopf[f]!.DeepClone();
+                var (sp, antwortKopf) = await Senden(Anfrage(HttpMethod.Put, "/tresor", neu));
+                if (sp == 200 && antwortKopf is JsonObject ak)
+                {
+                    ckopf = ak;
+                    lock (tresor.Sperre) tresor.Kopf.Remove("lokalGeaendert");
+                }
+            }
 
-            // A differing key or salt means the server vault was set up anew, so its key data
-            // replaces ours.
-            if ((string?)ckopf["schluessel"] != (string?)tresor.Kopf["schluessel"]
-                || (string?)ckopf["salz"] != (string?)tresor.Kopf["salz"])
+            // Otherwise a differing key or salt means the server vault was set up anew, so its key
+            // data replaces ours – but never a local change that has not reached the server yet.
+            if ((bool?)tresor.Kopf["lokalGeaendert"] != true
+                && ((string?)ckopf["schluessel"] != (string?)tresor.Kopf["schluessel"]
+                    || (string?)ckopf["salz"] != (string?)tresor.Kopf["salz"]))
             {
                 lock (tresor.Sperre)
                     foreach (var f in new[] { "kdf", "salz", "iter", "schluessel", "wiederherstellung", "rev" })

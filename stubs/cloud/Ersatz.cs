@@ -106,6 +106,20 @@ public static class Ersatz
             k["eingerichtet"] ??= true;
             return Json(k);
         }));
+        // A device changed the vault password or recovery code: the header takes its key data.
+        app.MapPut(A + "/tresor", async (HttpRequest r) =>
+        {
+            var k = await Koerper(r);
+            return Mit(r, u =>
+            {
+                if (k == null || u["tresor"] is not JsonObject t) return Results.NotFound();
+                foreach (var f in new[] { "kdf", "salz", "iter", "schluessel", "wiederherstellung" })
+                    if (k[f] != null) t[f] = k[f]!.DeepClone();
+                t["rev"] = ((long?)t["rev"] ?? 0) + 1;
+                s.Sichern();
+                return Json(t.DeepClone());
+            });
+        });
         app.MapGet(A + "/eintraege", (HttpRequest r) => Mit(r, u =>
         {
             // With seit: every row changed at or after that second, deletions as geloescht.

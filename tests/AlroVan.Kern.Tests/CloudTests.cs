@@ -23,7 +23,7 @@ public sealed class CloudServer : IAsyncLifetime
         var nutzer = new JsonArray { new JsonObject { ["name"] = "nora", ["passwort"] = "nora-konto" } };
         var schl = new Dictionary<string, byte[]>();
         var oeffentlich = new Dictionary<string, ECParameters>();
-        foreach (var n in new[] { "lena", "carl", "sven", "kurt", "tina", "olaf", "rita", "dora", "paul" })
+        foreach (var n in new[] { "lena", "carl", "sven", "kurt", "tina", "olaf", "rita", "dora", "paul", "hans" })
         {
             var (kopf, roh, _) = Krypto.NeuerTresor(n + "-wolke", 1000, 1000);
             using var paar = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
@@ -303,6 +303,22 @@ public class CloudTests(CloudServer server) : IClassFixture<CloudServer>
         // Die Cloud selbst bleibt unberuehrt.
         var b = await Verbunden("dora");
         Assert.Contains(b.T.Alle(), x => (string?)x.Klartext["name"] == "Bank");
+    }
+
+    [Fact]
+    public async Task Ein_geaendertes_Passwort_geht_beim_Abgleich_hoch_und_erreicht_das_andere_Geraet()
+    {
+        var a = await Verbunden("hans", E("Bank"));
+        var b = await Verbunden("hans");
+        Assert.True(a.T.PasswortAendern("hans-wolke", "hans-neu"));
+        await Abgleich(a);
+        Assert.False(new Tresor(a.Ordner).Entsperren("hans-wolke"));
+        Assert.True(new Tresor(a.Ordner).Entsperren("hans-neu"));
+
+        await Abgleich(b);
+        var nachher = new Tresor(b.Ordner);
+        Assert.True(nachher.Entsperren("hans-neu"));
+        Assert.Contains(nachher.Alle(), x => (string?)x.Klartext["name"] == "Bank");
     }
 
     [Fact]
