@@ -374,7 +374,7 @@ public static class Import
                     .ToDictionary(v => v.Element("Key")?.Value ?? "", v => v.Element("Value")?.Value ?? "");
                 var obj = new JsonObject
                 {
-                    ["art"] = "login",
+                    ["art"] = feldmap.GetValueOrDefault("LANVEDOR-Art", "login"),
                     ["name"] = feldmap.GetValueOrDefault("Title", ""),
                     ["benutzer"] = feldmap.GetValueOrDefault("UserName", ""),
                     ["passwort"] = feldmap.GetValueOrDefault("Password", ""),
@@ -401,7 +401,7 @@ public static class Import
                 {
                     // All remaining non-empty strings become plain-text fields. Their protected
                     // flag is not carried over.
-                    if (k is "Title" or "UserName" or "Password" or "URL" or "Notes" or "otp") continue;
+                    if (k is "Title" or "UserName" or "Password" or "URL" or "Notes" or "otp" or "LANVEDOR-Art") continue;
                     if (k.StartsWith("TimeOtp")) continue;
                     if (v == "") continue;
                     felder.Add(new JsonObject { ["name"] = k, ["wert"] = v, ["typ"] = "text", ["geheim"] = false });
@@ -496,7 +496,7 @@ public static class Import
                 // Only non-empty string values are written. Numbers, booleans, arrays and objects
                 // are skipped here.
                 if (v is not JsonValue jv || !jv.TryGetValue<string>(out var wert) || wert == "") continue;
-                if (k is "art" or "url" or "name" or "totp" or "benutzer" or "passwort" or "notiz" or "ordner" or "id" or "favorit" or "inhaber") continue;
+                if (k is "art" or "url" or "name" or "totp" or "benutzer" or "passwort" or "notiz" or "ordner" or "id" or "favorit" or "inhaber" or "autotype" or "fenster") continue;
                 // Keys beginning with "_" or ending in "_geaendert" are not exported.
                 if (k.StartsWith("_") || k.EndsWith("_geaendert")) continue;
                 entry.Add(KeyValue(k, wert, geschuetzt: k is "nummer" or "pruefnr" or "schluessel" or "pin"));

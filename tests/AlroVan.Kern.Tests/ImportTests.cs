@@ -109,7 +109,7 @@ public class ImportTests(TresorVorlage v) : IClassFixture<TresorVorlage>
     [Theory]
     [InlineData(".csv", "favorit")]
     [InlineData(".json", "favorit autotype fenster art")]
-    [InlineData(".xml", "autotype fenster")]
+    [InlineData(".xml", "autotype fenster art")]
     public void Export_wird_wieder_eingelesen(string endung, string mehr)
     {
         JsonObject[] eintraege =
@@ -118,6 +118,7 @@ public class ImportTests(TresorVorlage v) : IClassFixture<TresorVorlage>
                 ["passwort"] = "p\"1,2", ["notiz"] = "Zeile 1\nZeile 2", ["totp"] = "JBSWY3DPEHPK3PXP", ["ordner"] = "Arbeit/Mail",
                 ["favorit"] = true, ["autotype"] = "{BENUTZER}{ENTER}", ["fenster"] = "Bank*" },
             new() { ["art"] = "login", ["name"] = "Ohne Ordner", ["passwort"] = "p2" },
+            new() { ["art"] = "notiz", ["name"] = "Notiz", ["notiz"] = "nur Text" },
         ];
         var text = endung switch
         {
@@ -126,12 +127,13 @@ public class ImportTests(TresorVorlage v) : IClassFixture<TresorVorlage>
             _ => Import.KeePassXmlExport(eintraege),
         };
         var zurueck = Import.Datei(Datei("export" + endung, text)).Eintraege;
-        Assert.Equal(2, zurueck.Count);
+        Assert.Equal(3, zurueck.Count);
         foreach (var e in eintraege)
         {
             var z = Assert.Single(zurueck, x => W(x["name"]) == W(e["name"]));
             foreach (var k in ("url benutzer passwort notiz totp ordner " + mehr).Split(' '))
                 Assert.True(W(e[k]) == W(z[k]), $"{endung} {k}: {W(e[k])} / {W(z[k])}");
+            Assert.Null(z["felder"]);
         }
     }
 
