@@ -606,9 +606,9 @@ internal sealed partial class Dienst
             : $"{ArtName(a.Item3)} „{a.Item2}“ " + (a.Item5 < 0 ? "ist abgelaufen." : $"läuft in {a.Item5} Tagen ab."))), true);
     }
 
-    /// Räumt die Anhänge weg, auf die kein Eintrag mehr zeigt, den Papierkorb eingeschlossen.
+    /// Räumt die Anhänge weg, auf die kein Eintrag mehr zeigt, Papierkorb und geteilte eingeschlossen.
     private int AnhaengeAufraeumen() =>
-        Anh.Aufraeumen(Tresor.Liste(true).Select(k => Tresor.Holen(k.Id))
+        Anh.Aufraeumen(Tresor.Liste(true).Select(k => Tresor.Holen(k.Id)).Concat(Tresor.Alle().Select(x => x.Klartext))
             .SelectMany(e => (e?["anhaenge"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().Select(a => (string?)a["id"] ?? "")).ToList());
 
     /// Die Anhänge als zip neben der Sicherung: &lt;Sicherung ohne Endung&gt;-Anhaenge.zip.

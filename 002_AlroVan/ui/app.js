@@ -51,8 +51,22 @@ const FEHLER = {
 	passwort: ['Falsches Passwort.', 'Wrong password.'],
 	code: ['Falscher Code.', 'Wrong code.'],
 	nicht_erreichbar: ['Server nicht erreichbar.', 'Server not reachable.'],
+	anmeldung: ['Der Server hat die Anmeldung abgelehnt.', 'The server refused the sign-in.'],
+	aus: ['Die Cloud ist nicht verbunden.', 'The cloud is not connected.'],
+	kein_tresor: ['In der Cloud ist noch kein Tresor eingerichtet.', 'No vault is set up in the cloud yet.'],
+	kein_modul: ['Der Server hat kein Passwort-Modul.', 'The server has no password module.'],
+	laeuft: ['Ein Abgleich läuft schon.', 'A sync is already running.'],
+	login_fehler: ['Der Server hat die Anmeldung nicht begonnen.', 'The server did not start the sign-in.'],
+	keine_sicherung: ['Keine Sicherungsdatei.', 'Not a backup file.'],
+	datei: ['Die Datei ist nicht lesbar.', 'The file cannot be read.'],
+	pin: ['Die PIN hat 4 bis 12 Ziffern.', 'The PIN has 4 to 12 digits.'],
+	abgelehnt: ['Nicht bestätigt.', 'Not confirmed.'],
+	schluessel: ['Kein gespeicherter Schlüssel: mit dem Passwort entsperren.', 'No stored key: unlock with the password.'],
+	'FormatException: migration': ['Kein gültiger Authenticator-Link.', 'Not a valid authenticator link.'],
+	'FormatException: totp': ['Kein gültiges TOTP-Geheimnis.', 'Not a valid TOTP secret.'],
 };
-const fehlerText = f => (FEHLER[f] ? T(FEHLER[f]) : f || '?');
+// Ein Code, auch mit angehängtem Detail ("nicht_erreichbar: …"), wird zum Satz.
+const fehlerText = f => { f = String(f || '?'); const [c, ...d] = f.split(': '); return FEHLER[f] ? T(FEHLER[f]) : FEHLER[c] ? T(FEHLER[c]) + ' ' + d.join(': ') : f; };
 const PW = ['Passwort', 'Password'], HPW = ['Hauptpasswort', 'Master password'], BEN = ['Benutzer', 'User'], WDH = ['Wiederholen', 'Repeat'];
 const verschieden = () => t('Nicht gleich.', 'Not the same.');
 const neuesPw = (a, b) => (a.length < 8 ? fehlerText('kurz') : a !== b ? verschieden() : '');
@@ -219,7 +233,7 @@ const EREIGNIS = {
 	cloudLogin: d => {
 		S.cloudWartet = false;
 		if (S.ansicht === 'cloud') ansichtNeu();
-		if (d.ok) return cloudVerbinden(d.benutzer);
+		if (d.ok) return nachEntsperren(() => cloudVerbinden(d.benutzer));
 		note(['Anmeldung abgebrochen.', 'Sign-in cancelled.'], true);
 	},
 	lizenz: d => {
@@ -317,7 +331,7 @@ function sperre() {
 	}
 	const enter = e => e.key === 'Enter' && auf();
 	const pw = h('input', { type: 'password', placeholder: T(HPW), onkeydown: enter });
-	const code = st.zweitfaktor && h('input', { inputMode: 'numeric', autocomplete: 'off', placeholder: t('Code der Authenticator-App', 'Authenticator app code'), onkeydown: enter });
+	const code = st.zweitfaktor ? h('input', { inputMode: 'numeric', autocomplete: 'off', placeholder: t('Code der Authenticator-App', 'Authenticator app code'), onkeydown: enter }) : '';
 	const auf = async () => {
 		const r = await tu('tresor.entsperren', { passwort: pw.value, code: code ? code.value.replace(/\s/g, '') : '' });
 		if (r.ok) return entsperrt();
@@ -356,7 +370,7 @@ async function hello(auto) {
 	try {
 		const r = auto ? await rufe('tresor.hello', { auto: true }).catch(() => null) : await tu('tresor.hello', {});
 		if (r && r.ok) return await entsperrt();
-		if (!auto && r) note('Windows Hello: ' + r.fehler, true);
+		if (!auto && r) note('Windows Hello: ' + fehlerText(r.fehler), true);
 	} finally { S.helloLaeuft = false; }
 }
 async function wiederherstellen() {
@@ -537,6 +551,7 @@ async function schnellsuche(d) {
 }
 async function wache(d) {
 	const l = d.liste || [], lesbar = l.filter(a => a.lesbar);
+	if (!lesbar.length) return note(l.map(a => a.name).join(', ') + t(': neue Windows-Anmeldungen.', ': new Windows credentials.'));
 	if (await ja(l.map(a => a.name).join(', ') + t(': neue Windows-Anmeldungen. Lesbare importieren?', ': new Windows credentials. Import readable ones?'))) zeigeImport(await tu('import.windows', { ziele: lesbar.map(a => a.ziel) }));
 }
 function zeigeImport(v) { if (v) { S.import = v; S.ansicht = 'daten'; zeichnen(); } }
@@ -715,7 +730,7 @@ V.cloud = () => {
 	};
 	return seite('Cloud', teil(null,
 		info([[['Adresse', 'Address'], c.adresse],
-			[BEN, c.benutzer], ['Status', c.status], [['Letzter Abgleich', 'Last sync'], c.zuletzt && datum(c.zuletzt, true)], [['Fehler', 'Error'], c.fehler]]),
+			[BEN, c.benutzer], ['Status', c.status], [['Letzter Abgleich', 'Last sync'], c.zuletzt && datum(c.zuletzt, true)], [['Fehler', 'Error'], c.fehler && fehlerText(c.fehler)]]),
 		c.verbunden ? reihe(B(['Jetzt abgleichen', 'Sync now'], abgleich, 'haupt'),
 			B(['Aktualisieren', 'Refresh'], async () => { S.start.cloud = await tu('cloud.info'); ansichtNeu(); }),
 			B(['Trennen', 'Disconnect'], async () => {
