@@ -608,7 +608,7 @@ internal sealed partial class Dienst
 
     /// Räumt die Anhänge weg, auf die kein Eintrag mehr zeigt, Papierkorb und geteilte eingeschlossen.
     private int AnhaengeAufraeumen() =>
-        Anh.Aufraeumen(Tresor.Liste(true).Select(k => Tresor.Holen(k.Id)).Concat(Tresor.Alle().Select(x => x.Klartext))
+        Anh.Aufraeumen(Tresor.Liste(true).Where(k => k.Papierkorb != null).Select(k => Tresor.Holen(k.Id)).Concat(Tresor.Alle().Select(x => x.Klartext))
             .SelectMany(e => (e?["anhaenge"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().Select(a => (string?)a["id"] ?? "")).ToList());
 
     /// Die Anhänge als zip neben der Sicherung: &lt;Sicherung ohne Endung&gt;-Anhaenge.zip.
