@@ -24,19 +24,19 @@ public static class AuthMigration
     private static JsonObject Eintrag(byte[] d)
     {
         // These defaults stand for an absent field, which means TOTP, six digits and SHA1.
-        byte[] secret = Array.Empty<byte>(); string name = "", issuer = ""; long type = 2, digits = 1, algo = 1;
+        byte[] secret = Array.Empty<byte>(); string name = "", issuer = ""; long type = 2, digits = 1, algo = 1, zaehler = 0;
         int p = 0;
         while (p < d.Length)
         {
             var (f, t) = Kopf(d, ref p);
             if (t == 2) { int l = (int)Varint(d, ref p); var v = d.AsSpan(p, l).ToArray(); p += l; if (f == 1) secret = v; else if (f == 2) name = Encoding.UTF8.GetString(v); else if (f == 3) issuer = Encoding.UTF8.GetString(v); }
-            else if (t == 0) { long v = (long)Varint(d, ref p); if (f == 4) algo = v; else if (f == 5) digits = v; else if (f == 6) type = v; }
+            else if (t == 0) { long v = (long)Varint(d, ref p); if (f == 4) algo = v; else if (f == 5) digits = v; else if (f == 6) type = v; else if (f == 7) zaehler = v; }
             else Ueberspringen(d, ref p, t);
         }
         // An "issuer:account" name keeps only the part after the first colon.
         var sec = Base32(secret); var nm = name.Contains(':') ? name[(name.IndexOf(':') + 1)..].Trim() : name;
         var alg = algo == 2 ? "SHA256" : algo == 3 ? "SHA512" : "SHA1";
-        var uri = $"otpauth://{(type == 1 ? "hotp" : "totp")}/{Uri.EscapeDataString((issuer!="" ? issuer+":" : "") + nm)}?secret={sec}&issuer={Uri.EscapeDataString(issuer)}&algorithm={alg}&digits={(digits == 2 ? 8 : 6)}";
+        var uri = $"otpauth://{(type == 1 ? "hotp" : "totp")}/{Uri.EscapeDataString((issuer!="" ? issuer+":" : "") + nm)}?secret={sec}&issuer={Uri.EscapeDataString(issuer)}&algorithm={alg}&digits={(digits == 2 ? 8 : 6)}{(type == 1 ? $"&counter={zaehler}" : "")}";
         return new JsonObject { ["art"]="login", ["name"]= issuer != "" ? issuer : nm, ["benutzer"]=nm, ["totp"]=uri, ["ordner"]="Authenticator" };
     }
     /// <summary>

@@ -206,7 +206,10 @@ public sealed class Cloud
             var id = Krypto.NeueId();
             var (st2, _) = await Senden(AnfrageMit(adresse, HttpMethod.Post, "/eintraege",
                 new { id, daten = Krypto.EintragVerschluesseln(cloudRoh, id, e) }, zugang));
+            // A refused upload stops the connect before the local document is replaced, so the
+            // entry is not lost; a later connect skips what already went up.
             if (st2 is 200 or 201) hoch++;
+            else return (false, "hochladen: " + st2, hoch);
         }
 
         // The credentials are written only after the uploads, so until here Verbunden stays false
@@ -339,8 +342,10 @@ public sealed class Cloud
                     // Endgültig löschen: der Eintrag verschwindet auch auf dem Server.
                     var (s, _) = await Senden(Anfrage(HttpMethod.Delete, $"/eintraege/{id}?rev={rev}&endgueltig=1"));
                     if (s is 200 or 204 or 404)
+                    {
                         lock (tresor.Sperre) tresor.Roh.Remove(e);
-                    hoch++;
+                        hoch++;
+                    }
                     continue;
                 }
                 if (aktion == "papierkorb" && rev > 0)

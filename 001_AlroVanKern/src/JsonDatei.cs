@@ -35,11 +35,13 @@ public sealed class JsonDatei
                     ? JsonNode.Parse(File.ReadAllText(datei)) as JsonObject ?? new JsonObject()
                     : new JsonObject();
             }
-            catch
+            // A file that can't be read just now (locked, no access) throws to the caller and
+            // nothing is cached, so no empty object can replace it later.
+            catch (Exception e) when (e is not IOException and not UnauthorizedAccessException)
             {
                 // Kaputte Datei zur Seite legen, nie überschreiben.
                 try { File.Copy(datei, datei + ".defekt", true); } catch { }
-                // The unreadable original stays on disk until the next Schreiben replaces it. The
+                // The broken original stays on disk until the next Schreiben replaces it. The
                 // copy under ".defekt" keeps its contents.
                 cache = new JsonObject();
             }
@@ -55,7 +57,7 @@ public sealed class JsonDatei
             // object replaces the file.
             o ??= cache ?? new JsonObject();
             cache = o;
-            Directory.CreateDirectory(Path.GetDirectoryName(datei)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(datei))!);
             // Writing goes to ".neu" first and then replaces the target in one move, so an
             // interrupted write leaves the old file whole.
             var neu = datei + ".neu";
@@ -68,12 +70,18 @@ public sealed class JsonDatei
     /// A missing key or a value of another JSON type gives the default. For example, the string "5"
     /// read through Zahl returns standard.
     /// </summary>
-    public string Text(string k, string standard = "") =>
-        Lesen()[k] is JsonValue v && v.TryGetValue<string>(out var s) ? s : standard;
-    public bool Schalter(string k, bool standard) =>
-        Lesen()[k] is JsonValue v && v.TryGetValue<bool>(out var b) ? b : standard;
-    public int Zahl(string k, int standard) =>
-        Lesen()[k] is JsonValue v && v.TryGetValue<int>(out var n) ? n : standard;
+    public string Text(string k, string standard = "")
+    {
+        lock (sperre) return Lesen()[k] is JsonValue v && v.TryGetValue<string>(out var s) ? s : standard;
+    }
+    public bool Schalter(string k, bool standard)
+    {
+        lock (sperre) return Lesen()[k] is JsonValue v && v.TryGetValue<bool>(out var b) ? b : standard;
+    }
+    public int Zahl(string k, int standard)
+    {
+        lock (sperre) return Lesen()[k] is JsonValue v && v.TryGetValue<int>(out var n) ? n : standard;
+    }
 
     public void Setzen(string k, JsonNode? wert)
     {

@@ -39,7 +39,8 @@ public sealed class Laufwerke
                     (JsonNode.Parse(Schutz.LesenText(File.ReadAllText(datei), "laufwerke")) as JsonArray ?? new JsonArray())
                         .OfType<JsonObject>().ToList();
             }
-            catch
+            // A file that is locked just now throws, so the next save can't overwrite it.
+            catch (Exception e) when (e is not IOException)
             {
                 // An unreadable file yields an empty list, and the next save overwrites that file.
                 liste = new();
@@ -166,7 +167,8 @@ public sealed class Laufwerke
     public List<(string Buchstabe, string Pfad)> Vorhandene()
     {
         // A drive counts as known only when both letter and path match, ignoring case in the path.
-        var bekannt = new HashSet<string>(liste.Select(x => (string?)x["buchstabe"] + "|" + ((string?)x["pfad"] ?? "").ToLowerInvariant()));
+        HashSet<string> bekannt;
+        lock (sperre) bekannt = new HashSet<string>(liste.Select(x => (string?)x["buchstabe"] + "|" + ((string?)x["pfad"] ?? "").ToLowerInvariant()));
         return sys.AlleVerbundenen().Where(v => !bekannt.Contains(v.Buchstabe + "|" + v.Pfad.ToLowerInvariant())).ToList();
     }
 

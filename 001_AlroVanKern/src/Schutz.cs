@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -11,7 +12,8 @@ public static class Schutz
     private static readonly byte[] Zusatz = Encoding.UTF8.GetBytes("AlroVan Windows 1");
 
     /// <summary>
-    /// Schützt Bytes und gibt einen lesbaren Text zurück. Format "d1:" (DPAPI) oder "t1:".
+    /// Schützt Bytes und gibt einen lesbaren Text zurück. Format "d1:" (DPAPI) oder "t2:"; "t1:"
+    /// (Schlüssel nur aus dem Zweck) wird noch gelesen.
     /// </summary>
     public static string Schuetzen(byte[] daten, string zweck = "")
     {
@@ -21,8 +23,8 @@ public static class Schutz
             var roh = ProtectedData.Protect(daten, zusatz, DataProtectionScope.CurrentUser);
             return "d1:" + Convert.ToBase64String(roh);
         }
-        var schluessel = SHA256.HashData(zusatz);
-        return "t1:" + Krypto.Verschluesseln(schluessel, daten, "schutz");
+        var schluessel = SHA256.HashData([.. Geheim(), .. zusatz]);
+        return "t2:" + Krypto.Verschluesseln(schluessel, daten, "schutz");
     }
 
     /// <summary>Liest Text und gibt die geschützten Bytes zurück.</summary>
@@ -39,7 +41,31 @@ public static class Schutz
             var schluessel = SHA256.HashData(zusatz);
             return Krypto.Entschluesseln(schluessel, text[3..], "schutz");
         }
+        if (text.StartsWith("t2:"))
+            return Krypto.Entschluesseln(SHA256.HashData([.. Geheim(), .. zusatz]), text[3..], "schutz");
         throw new CryptographicException("schutz");
+    }
+
+    /// <summary>
+    /// Ohne DPAPI: ein zufälliger Schlüssel je Benutzer, beim ersten Gebrauch angelegt und nur für
+    /// ihn lesbar, außerhalb des Datenordners.
+    /// </summary>
+    [System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
+    private static byte[] Geheim()
+    {
+        var datei = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            "LANVEDOR Passwortmanager", "schutz.key");
+        lock (Zusatz)
+        {
+            if (!File.Exists(datei))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(datei))!);
+                using var f = new FileStream(datei, new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write,
+                    UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite });
+                f.Write(Krypto.Zufall(32));
+            }
+            return File.ReadAllBytes(datei);
+        }
     }
 
     public static string SchuetzenText(string s, string zweck = "") => Schuetzen(Encoding.UTF8.GetBytes(s), zweck);

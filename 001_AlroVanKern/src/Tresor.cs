@@ -64,7 +64,9 @@ public sealed class Tresor
             {
                 doc = File.Exists(Datei) ? JsonNode.Parse(File.ReadAllText(Datei))!.AsObject() : new JsonObject();
             }
-            catch
+            // A file that can't be read just now (locked, no access) throws and is not taken for
+            // a broken one, so the next save can't overwrite it with an empty vault.
+            catch (Exception e) when (e is not IOException and not UnauthorizedAccessException)
             {
                 // zerstoerten Tresor beiseite legen, leer weitermachen
                 try { File.Copy(Datei, Datei + ".defekt-" + DateTime.Now.ToString("yyyyMMdd-HHmmss"), true); } catch { }

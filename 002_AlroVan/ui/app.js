@@ -51,6 +51,7 @@ const FEHLER = {
 	passwort: ['Falsches Passwort.', 'Wrong password.'],
 	code: ['Falscher Code.', 'Wrong code.'],
 	nicht_erreichbar: ['Server nicht erreichbar.', 'Server not reachable.'],
+	hochladen: ['Der Server hat das Hochladen abgelehnt, nichts wurde ersetzt.', 'The server refused the upload; nothing was replaced.'],
 	anmeldung: ['Der Server hat die Anmeldung abgelehnt.', 'The server refused the sign-in.'],
 	aus: ['Die Cloud ist nicht verbunden.', 'The cloud is not connected.'],
 	kein_tresor: ['In der Cloud ist noch kein Tresor eingerichtet.', 'No vault is set up in the cloud yet.'],

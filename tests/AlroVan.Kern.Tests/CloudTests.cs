@@ -23,7 +23,7 @@ public sealed class CloudServer : IAsyncLifetime
         var nutzer = new JsonArray { new JsonObject { ["name"] = "nora", ["passwort"] = "nora-konto" } };
         var schl = new Dictionary<string, byte[]>();
         var oeffentlich = new Dictionary<string, ECParameters>();
-        foreach (var n in new[] { "lena", "carl", "sven", "kurt", "tina", "olaf", "rita", "dora", "paul", "hans" })
+        foreach (var n in new[] { "lena", "carl", "sven", "kurt", "tina", "olaf", "rita", "dora", "paul", "hans", "ida" })
         {
             var (kopf, roh, _) = Krypto.NeuerTresor(n + "-wolke", 1000, 1000);
             using var paar = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
@@ -63,7 +63,16 @@ public sealed class CloudServer : IAsyncLifetime
         }
         var datei = Path.Combine(Hilfe.Ordner(), "cloud-daten.json");
         File.WriteAllText(datei, new JsonObject { ["benutzer"] = nutzer, ["geteilt"] = geteilt }.ToJsonString());
-        app = await Ersatz.Starten("http://127.0.0.1:0", datei);
+        app = Ersatz.Bauen(["--urls", "http://127.0.0.1:0", "--daten", datei, "--Logging:LogLevel:Default=Warning"]);
+        // Ein neuer Eintrag von ida scheitert wie an einem Serverfehler.
+        var ida = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("ida:ida-konto"));
+        app.Use(async (c, weiter) =>
+        {
+            if (c.Request.Method == "POST" && c.Request.Path.Value!.EndsWith("/eintraege") && c.Request.Headers.Authorization == ida)
+                c.Response.StatusCode = 500;
+            else await weiter();
+        });
+        await app.StartAsync();
         Adresse = app.Urls.First().TrimEnd('/');
     }
 
@@ -159,6 +168,7 @@ public class CloudTests(CloudServer server) : IClassFixture<CloudServer>
         Assert.Equal((false, "anmeldung", 0), await g.C.Verbinden(server.Adresse, "carl", "falsch", "carl-wolke"));
         Assert.Equal((false, "passwort", 0), await g.C.Verbinden(server.Adresse, "carl", "carl-konto", "falsch"));
         Assert.Equal((false, "kein_tresor", 0), await g.C.Verbinden(server.Adresse, "nora", "nora-konto", "egal"));
+        Assert.Equal((false, "hochladen: 500", 0), await g.C.Verbinden(server.Adresse, "ida", "ida-konto", "ida-wolke"));
         // Der lokale Tresor bleibt, wie er war.
         Assert.False(g.C.Verbunden);
         Assert.Null(g.T.Cloud);

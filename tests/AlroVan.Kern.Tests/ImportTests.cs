@@ -146,13 +146,16 @@ public class ImportTests(TresorVorlage v) : IClassFixture<TresorVorlage>
         var geheim = T("12345678901234567890");
         byte[] eins = [.. F(1, geheim), .. F(2, T("Beispiel:anna@example.org")), .. F(3, T("Beispiel")), .. Z(4, 1), .. Z(5, 1), .. Z(6, 2)];
         byte[] zwei = [.. F(1, geheim), .. F(2, T("bob")), .. Z(4, 2), .. Z(5, 2)];
-        byte[] daten = [.. F(1, eins), .. F(1, zwei), .. Z(2, 1)];   // Feld 2 (Version) wird uebersprungen
+        byte[] drei = [.. F(1, geheim), .. F(2, T("zaehler")), .. Z(6, 1), .. Z(7, 7)];   // HOTP mit Zaehler
+        byte[] daten = [.. F(1, eins), .. F(1, zwei), .. F(1, drei), .. Z(2, 1)];   // Feld 2 (Version) wird uebersprungen
         var l = AuthMigration.Lesen("otpauth-migration://offline?data=" + Uri.EscapeDataString(Convert.ToBase64String(daten)));
-        Assert.Equal(2, l.Count);
+        Assert.Equal(3, l.Count);
         Assert.Equal(("Beispiel", "anna@example.org", "Authenticator"), ((string?)l[0]["name"], (string?)l[0]["benutzer"], (string?)l[0]["ordner"]));
         Assert.Equal(("GEZDGNBVGY3TQOJQGEZDGNBVGY3TQOJQ", 6, 30, "SHA1"), Krypto.TotpLesen((string)l[0]["totp"]!));
         Assert.Equal(("bob", "bob"), ((string?)l[1]["name"], (string?)l[1]["benutzer"]));
         Assert.Equal(("GEZDGNBVGY3TQOJQGEZDGNBVGY3TQOJQ", 8, 30, "SHA256"), Krypto.TotpLesen((string)l[1]["totp"]!));
+        Assert.StartsWith("otpauth://hotp/", (string)l[2]["totp"]!);
+        Assert.EndsWith("&counter=7", (string)l[2]["totp"]!);
         Assert.Throws<FormatException>(() => AuthMigration.Lesen("otpauth-migration://offline?x=1"));
     }
 }

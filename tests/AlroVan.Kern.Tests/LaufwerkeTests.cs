@@ -36,6 +36,9 @@ public class LaufwerkeTests
             ["name"] = "Daten", ["buchstabe"] = @"z:\", ["pfad"] = "//srv/daten/", ["benutzer"] = " anna ", ["passwort"] = "geheim-7",
         });
         Assert.DoesNotContain("geheim-7", File.ReadAllText(Path.Combine(o, "laufwerke.dat")));
+        // Eine gerade gesperrte Datei ist keine leere Liste.
+        using (new FileStream(Path.Combine(o, "laufwerke.dat"), FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.Throws<IOException>(() => new Laufwerke(o, sys));
         var lw = new Laufwerke(o, sys);
         // Ein leeres Passwortfeld aendert das Passwort nicht.
         lw.Speichern(new JsonObject { ["id"] = id, ["name"] = "Daten", ["buchstabe"] = "Z:", ["pfad"] = @"\\srv\daten", ["benutzer"] = "anna", ["passwort"] = "" });

@@ -46,6 +46,9 @@ public class TresorTests(TresorVorlage v) : IClassFixture<TresorVorlage>
         Assert.Throws<InvalidOperationException>(() => t.Speichern(new JsonObject()));
         Assert.False(t.Entsperren("falsches-passwort"));
         Assert.False(t.Offen);
+        // Eine gerade gesperrte Datei ist nicht kaputt: kein leerer Tresor an ihrer Stelle.
+        using (new FileStream(t.Datei, FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.Throws<IOException>(() => new Tresor(o));
         var neu = new Tresor(o);
         Assert.True(neu.Entsperren(Pw));
         Assert.Equal("geheim-1", (string?)neu.Holen(id)!["passwort"]);

@@ -26,8 +26,24 @@ public class ZweitfaktorTests
         var naechster = Krypto.Totp(geheim, DateTimeOffset.UtcNow.AddSeconds(30)).code;
         Assert.True(new Zweitfaktor(o).Pruefen(naechster));
         Assert.False(new Zweitfaktor(o).Pruefen(naechster)); // auch nach einem Neustart
+        // Eine gerade gesperrte Datei ist kein abgeschalteter zweiter Faktor.
+        using (new FileStream(Path.Combine(o, "zweitfaktor.json"), FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.Throws<IOException>(() => new Zweitfaktor(o).Aktiv);
+        Assert.True(new Zweitfaktor(o).Aktiv);
         new Zweitfaktor(o).Aus();
         Assert.False(new Zweitfaktor(o).Aktiv);
         Assert.True(new Zweitfaktor(o).Pruefen(""));
+    }
+
+    [Fact]
+    public void Eine_Datei_ohne_Ordner_liegt_im_Arbeitsordner()
+    {
+        var name = "alrovan-test-" + Guid.NewGuid().ToString("N") + ".json";
+        try
+        {
+            new JsonDatei(name).Setzen("zahl", 3);
+            Assert.Equal(3, new JsonDatei(Path.GetFullPath(name)).Zahl("zahl", 0));
+        }
+        finally { File.Delete(name); }
     }
 }
