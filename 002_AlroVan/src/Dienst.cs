@@ -175,7 +175,7 @@ sealed partial class Dienst : IDisposable
         if (versteckt || Laufwerke.Anzahl == 0 || !Lizenz.Darf() || !Einst.Schalter("waechterAn", true)) return;
         try
         {
-            var (gut, gesamt) = await Laufwerke.Pruefen(null, false);
+            var (gut, gesamt) = await Laufwerke.Pruefen(null, erzwingen);
             Ereignis("laufwerke", new { liste = Laufwerke.Uebersicht(), gut, gesamt });
             // The user hears only about changes. The first check, with letzterGut at -1, reports
             // only missing drives.

@@ -160,8 +160,8 @@ internal sealed class Erkennung : IDisposable
             }
             pw.SetFocus();
         }
-        catch { }
-        // The password is typed even if focusing failed.
+        // The password is typed only once the password field has taken focus.
+        catch { return; }
         Thread.Sleep(80);
         Tippen.TastenFrei();
         Tippen.Sonder("LEEREN");
