@@ -53,7 +53,7 @@ public static class Schutz
     [System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
     private static byte[] Geheim()
     {
-        var datei = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        var datei = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
             "LANVEDOR Passwortmanager", "schutz.key");
         lock (Zusatz)
         {
