@@ -1,4 +1,4 @@
-// Stand-in for the cloud server that 001_AlroVanKern/src/Cloud.cs talks to, written from that
+// Stand-in for the cloud server that AlroVan.Kern/src/Cloud.cs talks to, written from that
 // client's calls: browser login (login flow v2 with app passwords), the cloud vault header, the
 // entries with revisions, trash and tombstones, and entries shared with another user.
 // State lives in memory and is written back to the data file (--daten, default cloud-daten.json):
