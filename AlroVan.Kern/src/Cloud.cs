@@ -239,11 +239,11 @@ public sealed class Cloud
     /// credentials file exists.
     /// </summary>
     private HttpRequestMessage AnfrageMit(string adresse, HttpMethod m, string pfad, object? koerper,
-        (string, string) zugang)
+        (string Benutzer, string Passwort) zugang)
     {
         var r = new HttpRequestMessage(m, adresse + "/m/passwort/api" + pfad);
         r.Headers.Authorization = new AuthenticationHeaderValue("Basic",
-            Convert.ToBase64String(Encoding.UTF8.GetBytes(zugang.Item1 + ":" + zugang.Item2)));
+            Convert.ToBase64String(Encoding.UTF8.GetBytes(zugang.Benutzer + ":" + zugang.Passwort)));
         if (koerper != null)
             r.Content = new StringContent(JsonSerializer.Serialize(koerper), Encoding.UTF8, "application/json");
         return r;

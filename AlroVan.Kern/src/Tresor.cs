@@ -326,7 +326,7 @@ public sealed class Tresor
             (string?)k["art"] ?? "login", (string?)k["name"] ?? "", (string?)k["benutzer"] ?? "",
             (string?)k["url"] ?? "", (string?)k["ordner"] ?? "", (bool?)k["favorit"] == true,
             !string.IsNullOrWhiteSpace((string?)k["totp"]), geaendert, pk, geteilt, recht,
-            Krypto.Staerke((string?)k["passwort"] ?? "").Item1,
+            Krypto.Staerke((string?)k["passwort"] ?? "").stufe,
             !string.IsNullOrEmpty((string?)k["laufwerk"]));
 
     public JsonObject? Holen(string id)

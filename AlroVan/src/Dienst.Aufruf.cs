@@ -63,7 +63,7 @@ internal sealed partial class Dienst : IDisposable {
     private void HelloProtokoll(bool auto, bool vorne, bool frisch, bool darf) {
         try {
             var fenster = Tippen.GetForegroundWindow();
-            string prozess = Tippen.Prozess(fenster).Item2;
+            string prozess = Tippen.Prozess(fenster).name;
             string pfad = System.IO.Path.Combine(Daten, "hello.log");
             // The log starts over once it passes about 100 KB. Logging errors are swallowed so
             // they never affect confirmation.
@@ -99,27 +99,27 @@ internal sealed partial class Dienst : IDisposable {
 
     private object Sicherheitscheck() {
         var logins = Tresor.Alle()
-            .Where(x => (string?)x.Item2["art"] is null or "login").ToList();
+            .Where(x => (string?)x.Klartext["art"] is null or "login").ToList();
         var mitPw = logins
-            .Where(x => !string.IsNullOrEmpty((string?)x.Item2["passwort"])).ToList();
+            .Where(x => !string.IsNullOrEmpty((string?)x.Klartext["passwort"])).ToList();
         var schwach = mitPw
-            .Where(x => Krypto.Staerke((string)x.Item2["passwort"]!).Item1 <= 1)
+            .Where(x => Krypto.Staerke((string)x.Klartext["passwort"]!).stufe <= 1)
             .Select(x => Eintrag(x, null)).ToList();
         var doppelt = mitPw
-            .GroupBy(x => (string)x.Item2["passwort"]!)
+            .GroupBy(x => (string)x.Klartext["passwort"]!)
             .Where(g => g.Count() > 1)
             .SelectMany(g => g.Select(x => Eintrag(x, g.Count().ToString()))).ToList();
         // 31536000 seconds is 365 days. A login without pw_geaendert defaults to one second after
         // the cutoff, so it never counts as old, and the cast on the next lines never sees null.
         long grenze = Zeit.Jetzt - 31536000;
         var alt = mitPw
-            .Where(x => ((long?)x.Item2["pw_geaendert"] ?? grenze + 1) < grenze)
+            .Where(x => ((long?)x.Klartext["pw_geaendert"] ?? grenze + 1) < grenze)
             .Select(x => Eintrag(x,
-                DateTimeOffset.FromUnixTimeSeconds((long)x.Item2["pw_geaendert"]!).ToString("o")))
+                DateTimeOffset.FromUnixTimeSeconds((long)x.Klartext["pw_geaendert"]!).ToString("o")))
             .ToList();
         int ohneTotp = logins.Count(x =>
-            string.IsNullOrWhiteSpace((string?)x.Item2["totp"])
-            && ((string?)x.Item2["url"] ?? "").StartsWith("http"));
+            string.IsNullOrWhiteSpace((string?)x.Klartext["totp"])
+            && ((string?)x.Klartext["url"] ?? "").StartsWith("http"));
         // Each reused login counts once per member of its group. For example, with 10 passwords, 2
         // weak, 2 reused and 1 old: 100 * (10 - 1.4 - 1.0 - 0.2) / 10 = 74. Heavy penalties can
         // push the score below zero, which is why it is clamped below.
@@ -133,8 +133,8 @@ internal sealed partial class Dienst : IDisposable {
             ohneTotp,
             punkte = Math.Clamp(punkte, 0, 100),
             ablauf = Ablaeufe(90).Select(a => new {
-                id = a.Item1, name = a.Item2, art = a.Item3,
-                bis = a.Item4.ToString("yyyy-MM-dd"), tage = a.Item5 })
+                id = a.Id, name = a.Name, art = a.Art,
+                bis = a.Bis.ToString("yyyy-MM-dd"), tage = a.Tage })
         };
     }
 
@@ -183,7 +183,7 @@ internal sealed partial class Dienst : IDisposable {
 
     private string ArtName(string? art) {
         if (ArtNamen.TryGetValue(art ?? "login", out var namen))
-            return En ? namen.Item2 : namen.Item1;
+            return En ? namen.En : namen.De;
         return art ?? "";
     }
 }

@@ -20,7 +20,7 @@ internal sealed partial class Dienst
         Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
     };
 
-    private static readonly Dictionary<string, (string, string)> ArtNamen = new()
+    private static readonly Dictionary<string, (string De, string En)> ArtNamen = new()
     {
         ["login"] = ("Anmeldung", "Login"),
         ["notiz"] = ("Notiz", "Note"),
@@ -576,23 +576,23 @@ internal sealed partial class Dienst
     };
 
     /// Ein Eintrag, wie ihn der Sicherheitscheck auflistet.
-    private static object Eintrag((string, JsonObject) x, string? info) => new
+    private static object Eintrag((string Id, JsonObject Klartext) x, string? info) => new
     {
-        id = x.Item1, name = (string?)x.Item2["name"] ?? "", benutzer = (string?)x.Item2["benutzer"] ?? "",
-        url = (string?)x.Item2["url"] ?? "", info,
+        id = x.Id, name = (string?)x.Klartext["name"] ?? "", benutzer = (string?)x.Klartext["benutzer"] ?? "",
+        url = (string?)x.Klartext["url"] ?? "", info,
     };
 
     /// Einträge, deren Feld "ablauf" in den nächsten tage Tagen liegt oder schon vorbei ist.
-    private List<(string, string, string, DateTime, int)> Ablaeufe(int tage)
+    private List<(string Id, string Name, string Art, DateTime Bis, int Tage)> Ablaeufe(int tage)
     {
-        var liste = new List<(string, string, string, DateTime, int)>();
+        var liste = new List<(string Id, string Name, string Art, DateTime Bis, int Tage)>();
         foreach (var (id, e) in Tresor.Alle())
         {
             if (!DateTime.TryParse((string?)e["ablauf"], CultureInfo.InvariantCulture, DateTimeStyles.None, out var bis)) continue;
             int rest = (int)Math.Floor((bis.Date - DateTime.Today).TotalDays);
             if (rest <= tage) liste.Add((id, (string?)e["name"] ?? "", (string?)e["art"] ?? "login", bis, rest));
         }
-        return liste.OrderBy(a => a.Item4).ToList();
+        return liste.OrderBy(a => a.Bis).ToList();
     }
 
     /// Sagt über host.Hinweis, was in den nächsten 14 Tagen abläuft oder abgelaufen ist.
@@ -602,8 +602,8 @@ internal sealed partial class Dienst
         var liste = Ablaeufe(14);
         if (liste.Count == 0) return;
         host.Hinweis(string.Join("\n", liste.Take(5).Select(a => En
-            ? $"{ArtName(a.Item3)} \"{a.Item2}\" " + (a.Item5 < 0 ? "has expired." : $"expires in {a.Item5} days.")
-            : $"{ArtName(a.Item3)} „{a.Item2}“ " + (a.Item5 < 0 ? "ist abgelaufen." : $"läuft in {a.Item5} Tagen ab."))), true);
+            ? $"{ArtName(a.Art)} \"{a.Name}\" " + (a.Tage < 0 ? "has expired." : $"expires in {a.Tage} days.")
+            : $"{ArtName(a.Art)} „{a.Name}“ " + (a.Tage < 0 ? "ist abgelaufen." : $"läuft in {a.Tage} Tagen ab."))), true);
     }
 
     /// Räumt die Anhänge weg, auf die kein Eintrag mehr zeigt, Papierkorb und geteilte eingeschlossen.

@@ -521,7 +521,7 @@ internal sealed class Hauptfenster : Form, IHost
             // Only foreign, titled windows are remembered. The own window, the own process and an
             // unknown process id of 0 are skipped.
             if (h == 0 || h == Handle) return;
-            var pid = Tippen.Prozess(h).Item1;
+            var pid = Tippen.Prozess(h).pid;
             if (pid == Environment.ProcessId || pid == 0) return;
             // Fenster ohne Titel zählen nicht.
             if (Tippen.Titel(h) == "") return;
