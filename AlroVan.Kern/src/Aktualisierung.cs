@@ -65,10 +65,7 @@ public sealed class Aktualisierung
         // 0. For example, "1.10.0-beta" becomes [1,10,0] and is newer than "1.9". Missing parts
         // count as 0, so "1.2" and "1.2.0" are equal and the result is false.
         static int[] T(string v) => v.Split('.').Select(x =>
-        {
-            int n;
-            return int.TryParse(new string(x.TakeWhile(char.IsDigit).ToArray()), out n) ? n : 0;
-        }).ToArray();
+            int.TryParse(new string(x.TakeWhile(char.IsDigit).ToArray()), out var n) ? n : 0).ToArray();
         var ta = T(a); var tb = T(b);
         for (int i = 0; i < Math.Max(ta.Length, tb.Length); i++)
         {
@@ -93,7 +90,7 @@ public sealed class Aktualisierung
 
         var produkt = (string?)n["produkt"];
         // A missing or empty produkt is accepted. Only a different non-empty name is refused.
-        if (produkt is { Length: > 0 } && produkt != "lanvedor-passwort-windows")
+        if (produkt is { Length: > 0 } && produkt != Programm.Produkt)
             return (false, "Die Angabe gehört zu einem anderen Programm.", "", "", "");
 
         // The value is lowercased to match the lowercase hex computed later. It must be exactly 64
@@ -242,9 +239,9 @@ public sealed class Aktualisierung
         var setup = SetupVersion(pfad);
         // For example, "0.2.6" and "0.2.5" are refused and "0.3.0" passes. An unreadable version
         // is not blocked.
-        if (setup != "" && !Neuer(setup, "0.2.6") &&
-            setup.Split('.')[0] == "0.2.6".Split('.')[0])
-            return (false, $"Auf dem Server liegt noch das Setup von Version {setup}. Es ist nicht neuer als diese Version 0.2.6, deshalb wird nichts installiert. Bitte das neue Setup hochladen.");
+        if (setup != "" && !Neuer(setup, Programm.Version) &&
+            setup.Split('.')[0] == Programm.Version.Split('.')[0])
+            return (false, $"Auf dem Server liegt noch das Setup von Version {setup}. Es ist nicht neuer als diese Version {Programm.Version}, deshalb wird nichts installiert. Bitte das neue Setup hochladen.");
 
         try
         {

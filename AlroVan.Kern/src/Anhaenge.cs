@@ -58,5 +58,5 @@ public sealed class Anhaenge
     }
 
     /// Überschreibt den Klartext im Speicher mit Nullen.
-    public static void Wegwischen(byte[] b) => System.Security.Cryptography.CryptographicOperations.ZeroMemory(b);
+    public static void Wegwischen(byte[] b) => CryptographicOperations.ZeroMemory(b);
 }

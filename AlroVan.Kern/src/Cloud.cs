@@ -56,7 +56,7 @@ public sealed class Cloud
         var (b, p) = zugang ?? Zugang();
         r.Headers.Authorization = new AuthenticationHeaderValue("Basic",
             Convert.ToBase64String(Encoding.UTF8.GetBytes(b + ":" + p)));
-        r.Headers.UserAgent.ParseAdd("LANVEDOR-Passwortmanager-Windows/0.2.6");
+        r.Headers.UserAgent.ParseAdd("LANVEDOR-Passwortmanager-Windows/" + Programm.Version);
         if (koerper != null)
             r.Content = new StringContent(JsonSerializer.Serialize(koerper), Encoding.UTF8, "application/json");
         return r;
@@ -522,8 +522,7 @@ public sealed class Cloud
                     var schonDa = ver.OfType<JsonObject>().Where(x => (bool?)x["lokal"] == true).Select(x => (string?)x["id"]).ToHashSet();
                     var nu = new JsonArray();
                     foreach (var he in list.OfType<JsonObject>()) if (!schonDa.Contains((string?)he["id"])) nu.Add(he.DeepClone());
-                    var vorhanden = tresor.Dokument["geteilt"] as JsonArray ?? new JsonArray();
-                    foreach (var he in vorhanden.OfType<JsonObject>().Where(x => schonDa.Contains((string?)x["id"]))) nu.Add(he.DeepClone());
+                    foreach (var he in ver.OfType<JsonObject>().Where(x => schonDa.Contains((string?)x["id"]))) nu.Add(he.DeepClone());
                     tresor.DokumentSetzen("geteilt", nu);
                 }
             }

@@ -167,11 +167,10 @@ public static class Krypto
         var salz = B64(Zufall(16));
         // This always uses the current Iter and a fresh salt. The recovery wrapper is left alone,
         // so the existing recovery code still opens the vault after a password change.
-        int iter = Iter;
-        var s = Ableiten(passwort, salz, iter);
+        var s = Ableiten(passwort, salz, Iter);
         kopf["kdf"] = "PBKDF2-SHA256";
         kopf["salz"] = salz;
-        kopf["iter"] = iter;
+        kopf["iter"] = Iter;
         kopf["schluessel"] = Verschluesseln(s, roh, "lanvedor-tresor");
         CryptographicOperations.ZeroMemory(s);
     }
@@ -353,7 +352,7 @@ public static class Krypto
         // "aaaaaaaa" gives log2(26) × min(8, 2) ≈ 9.4 bits. Max(q, 2) covers letters without case,
         // where q stays 0.
         double bit = Math.Log2(Math.Max(q, 2)) * Math.Min(pw.Length, versch * 2.0);
-        var niedrig = (pw.ToLowerInvariant());
+        var niedrig = pw.ToLowerInvariant();
         string[] muster = { "123", "abc", "qwert", "asdf", "passw", "passwort", "password", "hallo", "admin", "1111", "0000", "love", "letmein" };
         foreach (var m in muster)
             if (niedrig.Contains(m)) bit -= 12;

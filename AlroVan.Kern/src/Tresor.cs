@@ -139,7 +139,7 @@ public sealed class Tresor
     public string Anlegen(string passwort)
     {
         if (passwort.Length < 8) throw new ArgumentException("kurz");
-        var (k, schl, wc) = Krypto.NeuerTresor(passwort, 600000, 200000);
+        var (k, schl, wc) = Krypto.NeuerTresor(passwort, Krypto.Iter, Krypto.WiederIter);
         lock (sperre)
         {
             if (Eingerichtet) AnlassSicherung("neuer-tresor");
@@ -364,7 +364,7 @@ public sealed class Tresor
     {
         lock (sperre)
         {
-            var _ = Schluessel;
+            _ = Schluessel;
             foreach (var k in neu.Select(p => p.Key).Where(k => k.StartsWith('_')).ToList()) neu.Remove(k);
             long jetzt = Zeit.Jetzt;
             var node = id is null ? null : RohEintrag(id);
@@ -514,7 +514,7 @@ public sealed class Tresor
         var vorhanden = new HashSet<string>(Alle().Select(x => Schluesselwort(x.Klartext)));
         lock (sperre)
         {
-            var _ = Schluessel;
+            _ = Schluessel;
             long jetzt = Zeit.Jetzt;
             foreach (var e in eintraege)
             {

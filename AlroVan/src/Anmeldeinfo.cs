@@ -77,7 +77,7 @@ internal static class Anmeldeinfo {
                 // after CredFree.
                 liste.Add(new Eintrag(c.TargetName, (Art)c.Type, c.UserName ?? "",
                     c.Comment ?? "", DateTime.FromFileTime(c.LastWritten), c.Persist,
-                    (c.Type == 1 || c.Type == 4) && c.CredentialBlobSize > 0));
+                    ((Art)c.Type is Art.Allgemein or Art.Sichtbar) && c.CredentialBlobSize > 0));
             }
         } finally { CredFree(p); }
         // Sorting is ordinal and ignores case, so "b" and "B" stay together.

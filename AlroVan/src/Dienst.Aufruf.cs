@@ -9,7 +9,7 @@ namespace AlroVan;
 
 internal sealed partial class Dienst : IDisposable {
     private object LizenzInfo() =>
-        new { zustand = Lizenz.Zustand(), version = "0.2.6", produkt = "lanvedor-passwort-windows" };
+        new { zustand = Lizenz.Zustand(), version = Kern.Programm.Version, produkt = Kern.Programm.Produkt };
 
     private void Darf() {
         if (!Lizenz.Darf()) throw new InvalidOperationException("probe_abgelaufen");
@@ -70,7 +70,7 @@ internal sealed partial class Dienst : IDisposable {
             if (System.IO.File.Exists(pfad) && new System.IO.FileInfo(pfad).Length > 100000)
                 System.IO.File.Delete(pfad);
             System.IO.File.AppendAllText(pfad,
-                $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} v0.2.6 {(auto ? "auto" : "klick")} vorne={vorne} frisch={frisch} -> {(darf ? "FRAGT" : "wartet")} | vorne ist: {prozess} \"{Tippen.Titel(fenster)}\"\r\n");
+                $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} v{Kern.Programm.Version} {(auto ? "auto" : "klick")} vorne={vorne} frisch={frisch} -> {(darf ? "FRAGT" : "wartet")} | vorne ist: {prozess} \"{Tippen.Titel(fenster)}\"\r\n");
         } catch {
         }
     }

@@ -55,7 +55,7 @@ internal sealed partial class Dienst
                 {
                     eingerichtet = Tresor.Eingerichtet, offen = Tresor.Offen, lizenz = LizenzInfo(), einst = Einst.Lesen(),
                     pin = Schnell.PinAktiv, pinLaenge = Schnell.PinLaenge, hello = Schnell.HelloAktiv, zweitfaktor = Zweit.Aktiv,
-                    cloud = CloudInfo(), autostart = Autostart.An, browserSchutz = BrowserSchutzAn(), version = "0.2.6",
+                    cloud = CloudInfo(), autostart = Autostart.An, browserSchutz = BrowserSchutzAn(), version = Kern.Programm.Version,
                 };
 
             // ---- Tresor
@@ -475,7 +475,7 @@ internal sealed partial class Dienst
                 await Lizenz.VersionHolen();
                 var (ok, grund, version, _, _) = update.Planung();
                 var z = Lizenz.Zustand();
-                return new { ok, grund, version, neuer = ok && Aktualisierung.Neuer(version, "0.2.6"), hinweis = (string?)z[En ? "versionHinweisEn" : "versionHinweis"] ?? "" };
+                return new { ok, grund, version, neuer = ok && Aktualisierung.Neuer(version, Kern.Programm.Version), hinweis = (string?)z[En ? "versionHinweisEn" : "versionHinweis"] ?? "" };
             }
             case "update.holen":
             {

@@ -11,8 +11,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using AlroVan.Kern;
-using JsArray = System.Text.Json.Nodes.JsonArray;
-using JsObj = System.Text.Json.Nodes.JsonObject;
 using Timer = System.Threading.Timer;
 
 namespace AlroVan;
@@ -51,7 +49,7 @@ sealed partial class Dienst : IDisposable
     IntPtr schnellFenster;
     bool WarSichtbar = true;
     readonly SemaphoreSlim cloudSperre = new(1, 1);
-    readonly Dictionary<string, List<JsObj>> importPuffer = new();
+    readonly Dictionary<string, List<JsonObject>> importPuffer = new();
     readonly SemaphoreSlim wacheSperre = new(1, 1);
     DateTime letzteAktivitaet = DateTime.UtcNow;
 
@@ -200,7 +198,7 @@ sealed partial class Dienst : IDisposable
     {
         var lw = new Laufwerke(daten, new WinLaufwerke());
         var ziele = nur == null ? null :
-            lw.Uebersicht().OfType<JsObj>()
+            lw.Uebersicht().OfType<JsonObject>()
               .Where(x => string.Equals((string)x["buchstabe"]!, Laufwerke.BuchstabeNorm(nur), StringComparison.OrdinalIgnoreCase)
                        || string.Equals((string)x["pfad"]!, nur, StringComparison.OrdinalIgnoreCase)
                        || string.Equals((string)x["name"]!, nur, StringComparison.OrdinalIgnoreCase))
@@ -316,7 +314,7 @@ sealed partial class Dienst : IDisposable
         }
         var titel = Tippen.Titel(fg);
         var (_, prozess) = Tippen.Prozess(fg);
-        var kand = AlroVan.Kern.Treffer.Suchen(Tresor.Alle(), titel, prozess);
+        var kand = Treffer.Suchen(Tresor.Alle(), titel, prozess);
         // Direct typing needs one candidate with at least 55 points, while the detection hint
         // accepts 45.
         if (kand.Count == 1 && kand[0].Punkte >= 55)
@@ -325,7 +323,7 @@ sealed partial class Dienst : IDisposable
             return;
         }
         var liste = (kand.Count > 0 ? kand : Tresor.Alle()
-                .Select(x => new AlroVan.Kern.Treffer.Kandidat(x.Id, (string)x.Klartext["name"]! ?? "", (string)x.Klartext["benutzer"]! ?? "", 0))
+                .Select(x => new Treffer.Kandidat(x.Id, (string?)x.Klartext["name"] ?? "", (string?)x.Klartext["benutzer"] ?? "", 0))
                 .OrderBy(k => k.Name).Take(0))
             .Select(k => (id: k.Id, name: k.Name, benutzer: k.Benutzer)).ToList();
         // With no matching entry, a hint offers to create one for this window or to open the
@@ -360,7 +358,7 @@ sealed partial class Dienst : IDisposable
         var e = Tresor.Holen(id); if (e == null) return;
         // An entry's own autotype sequence overrides the default. The TOTP code is passed as a
         // delegate, so it is computed only when the sequence needs it.
-        var folge = AlroVan.Kern.Treffer.Folge((string?)e["autotype"] ?? Einst.Text("autotypeFolge", "{BENUTZER}{TAB}{PASSWORT}{ENTER}"), e,
+        var folge = Treffer.Folge((string?)e["autotype"] ?? Einst.Text("autotypeFolge", "{BENUTZER}{TAB}{PASSWORT}{ENTER}"), e,
             () => TotpCode(e));
         // The first pause lets the hotkey be released, and the second lets the focus change
         // settle.
@@ -372,10 +370,10 @@ sealed partial class Dienst : IDisposable
         Tippen.Folge(folge);
     }
 
-    static string TotpCode(JsObj e)
+    static string TotpCode(JsonObject e)
     {
         // A missing or unusable TOTP secret yields an empty code instead of an exception.
-        try { var s = (string?)e["totp"]; return s is { Length: > 0 } ? AlroVan.Kern.Krypto.Totp(s).code : ""; }
+        try { var s = (string?)e["totp"]; return s is { Length: > 0 } ? Krypto.Totp(s).code : ""; }
         catch { return ""; }
     }
 
@@ -390,7 +388,7 @@ sealed partial class Dienst : IDisposable
                 Rahmen(f)).Show();
             return;
         }
-        var kand = AlroVan.Kern.Treffer.Suchen(Tresor.Alle(), f.Titel, f.Prozess, f.Text).Where(k => k.Punkte >= 45).ToList();
+        var kand = Treffer.Suchen(Tresor.Alle(), f.Titel, f.Prozess, f.Text).Where(k => k.Punkte >= 45).ToList();
         // Aktionen je Lage: findet der Tresor Anmeldungen, steht "Ausfüllen" immer an erster Stelle.
         var aktionen = new List<(string Text, bool Fett, Action? Tue)>();
         if (kand.Count == 1)

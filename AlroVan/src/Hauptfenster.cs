@@ -230,7 +230,7 @@ internal sealed class Hauptfenster : Form, IHost
         wv.Settings.IsPasswordAutosaveEnabled = false;
 
         // Die Seite kommt aus dem Programm, nicht vom Netz
-        wv.AddWebResourceRequestedFilter("https://oberflaeche.example/*", CoreWebView2WebResourceContext.All);
+        wv.AddWebResourceRequestedFilter(Adresse + "*", CoreWebView2WebResourceContext.All);
         wv.WebResourceRequested += Datei;
         wv.WebMessageReceived += Nachricht;
         wv.NewWindowRequested += (_, e) => { e.Handled = true; Oeffnen(e.Uri); };
