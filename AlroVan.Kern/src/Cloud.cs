@@ -66,8 +66,8 @@ public sealed class Cloud
     {
         // The credentials are read and decrypted on every request. A missing file throws, and the
         // caller's catch reports it.
-        var rohgut = Schutz.LesenText(File.ReadAllText(appPwDatei), "cloud");
-        var j = JsonNode.Parse(rohgut)!;
+        var klartext = Schutz.LesenText(File.ReadAllText(appPwDatei), "cloud");
+        var j = JsonNode.Parse(klartext)!;
         return ((string)j["benutzer"]!, (string)j["passwort"]!);
     }
 
@@ -178,19 +178,19 @@ public sealed class Cloud
 
         var zugang = (benutzer, appPw);
         // Was es in der Cloud schon gibt, wird nicht doppelt hochgeladen.
-        var (sl, erstlist) = await Senden(AnfrageMit(adresse, HttpMethod.Get, "/eintraege", null, zugang));
+        var (sl, cloudListe) = await Senden(AnfrageMit(adresse, HttpMethod.Get, "/eintraege", null, zugang));
         if (sl != 200) return (false, "nicht_erreichbar", 0);
         var vorhanden = new HashSet<string>();
-        var zeilen = erstlist?["eintraege"] as JsonArray ?? new JsonArray();
+        var zeilen = cloudListe?["eintraege"] as JsonArray ?? new JsonArray();
         foreach (var z in zeilen.OfType<JsonObject>())
         {
             try
             {
                 var id = (string)z["id"]!;
-                var ow = (string?)z["schluessel"];
+                var verpackt = (string?)z["schluessel"];
                 // An entry with its own wrapped key is decrypted with that key. Otherwise the
                 // vault key is used directly.
-                byte[] k = ow is { Length: > 0 } ? Krypto.SchluesselEntpacken(cloudRoh, id, ow) : cloudRoh;
+                byte[] k = verpackt is { Length: > 0 } ? Krypto.SchluesselEntpacken(cloudRoh, id, verpackt) : cloudRoh;
                 var p = Krypto.EintragEntschluesseln(k, id, (string)z["daten"]!);
                 vorhanden.Add(Tresor.Schluesselwort(p));
             }
@@ -259,12 +259,12 @@ public sealed class Cloud
             tresor.DokumentSetzen("cloud", null);
             tresor.DokumentSetzen("geteilt", null);
             // Ohne Cloud gibt es keine Revisionen und keine offenen Änderungen mehr.
-            foreach (var ov in tresor.Roh.OfType<JsonObject>().ToList())
+            foreach (var eintrag in tresor.Roh.OfType<JsonObject>().ToList())
             {
                 // Without a server, entries marked deleted have nothing left to wait for. The rest
                 // get rev 0, so a later connection treats them as never uploaded.
-                if ((bool?)ov["geloescht"] == true) tresor.Roh.Remove(ov);
-                else { ov["rev"] = 0L; ov.Remove("aktion"); ov["lokal"] = false; }
+                if ((bool?)eintrag["geloescht"] == true) tresor.Roh.Remove(eintrag);
+                else { eintrag["rev"] = 0L; eintrag.Remove("aktion"); eintrag["lokal"] = false; }
             }
         }
         tresor.Entschluesseln();
@@ -328,7 +328,7 @@ public sealed class Cloud
             }
 
             // 1. Unsere lokalen Änderungen.
-            var lok = tresor.Roh.OfType<JsonObject>().Where(ov => (bool?)ov["lokal"] == true).ToList();
+            var lok = tresor.Roh.OfType<JsonObject>().Where(x => (bool?)x["lokal"] == true).ToList();
             foreach (var e in lok)
             {
                 var id = (string)e["id"]!;
@@ -382,8 +382,8 @@ public sealed class Cloud
                     else if (daten is JsonObject k && k["rev"] != null) rev = (long)k["rev"]!;
                 }
                 var koerper = new JsonObject { ["daten"] = (string)e["daten"]! };
-                var ow0 = (string?)e["schluessel"];
-                if (!string.IsNullOrEmpty(ow0)) koerper["schluessel"] = ow0;
+                var verpackt = (string?)e["schluessel"];
+                if (!string.IsNullOrEmpty(verpackt)) koerper["schluessel"] = verpackt;
                 int s2;
                 JsonNode? d2;
                 // rev 0 means the server has never seen the entry, so it is created with our id.
@@ -433,8 +433,8 @@ public sealed class Cloud
             }
 
             // 2. Lokal geänderte geteilte Einträge.
-            var ges = tresor.Dokument["geteilt"] as JsonArray ?? new JsonArray();
-            foreach (var z in ges.OfType<JsonObject>().Where(x => (bool?)x["lokal"] == true).ToList())
+            var geteilt = tresor.Dokument["geteilt"] as JsonArray ?? new JsonArray();
+            foreach (var z in geteilt.OfType<JsonObject>().Where(x => (bool?)x["lokal"] == true).ToList())
             {
                 var (s, d) = await Senden(Anfrage(HttpMethod.Put, "/eintraege/" + (string)z["id"]!,
                     new JsonObject { ["daten"] = (string)z["daten"]!, ["rev"] = (long?)z["rev"] ?? 0 }));
@@ -445,8 +445,8 @@ public sealed class Cloud
             // A full run, or a missing stamp, fetches the complete list, which the deletion check
             // below relies on.
             var seit = voll ? 0 : (tresor.Cloud?["seit"] is JsonNode s0 ? (long)s0 : 0L);
-            var (sg, d2l) = await Senden(Anfrage(HttpMethod.Get, seit > 0 ? $"/eintraege?seit={seit}" : "/eintraege"));
-            if (sg != 200 || d2l is not JsonNode antwort) return Fehler("nicht_erreichbar");
+            var (sg, listeAntwort) = await Senden(Anfrage(HttpMethod.Get, seit > 0 ? $"/eintraege?seit={seit}" : "/eintraege"));
+            if (sg != 200 || listeAntwort is not JsonNode antwort) return Fehler("nicht_erreichbar");
             var liste = antwort["eintraege"] as JsonArray ?? new JsonArray();
             var server = liste.OfType<JsonObject>().ToList();
 
@@ -510,20 +510,20 @@ public sealed class Cloud
 
             // Failing to fetch shared entries does not fail the sync. The previous shared list
             // stays as it is.
-            var (sge, gepack) = await Senden(Anfrage(HttpMethod.Get, "/geteilt"));
+            var (sge, geteiltAntwort) = await Senden(Anfrage(HttpMethod.Get, "/geteilt"));
             if (sge == 200)
             {
-                if (gepack?["eintraege"] is JsonArray list)
+                if (geteiltAntwort?["eintraege"] is JsonArray list)
                 {
                     // Lokal geänderte geteilte Einträge bleiben, der Rest kommt vom Server.
-                    var ver = tresor.Dokument["geteilt"] as JsonArray ?? new JsonArray();
+                    var bisher = tresor.Dokument["geteilt"] as JsonArray ?? new JsonArray();
                     // Shared entries whose upload above failed keep their local copy. All others
                     // are replaced by the server list.
-                    var schonDa = ver.OfType<JsonObject>().Where(x => (bool?)x["lokal"] == true).Select(x => (string?)x["id"]).ToHashSet();
-                    var nu = new JsonArray();
-                    foreach (var he in list.OfType<JsonObject>()) if (!schonDa.Contains((string?)he["id"])) nu.Add(he.DeepClone());
-                    foreach (var he in ver.OfType<JsonObject>().Where(x => schonDa.Contains((string?)x["id"]))) nu.Add(he.DeepClone());
-                    tresor.DokumentSetzen("geteilt", nu);
+                    var schonDa = bisher.OfType<JsonObject>().Where(x => (bool?)x["lokal"] == true).Select(x => (string?)x["id"]).ToHashSet();
+                    var neu = new JsonArray();
+                    foreach (var eintrag in list.OfType<JsonObject>()) if (!schonDa.Contains((string?)eintrag["id"])) neu.Add(eintrag.DeepClone());
+                    foreach (var eintrag in bisher.OfType<JsonObject>().Where(x => schonDa.Contains((string?)x["id"]))) neu.Add(eintrag.DeepClone());
+                    tresor.DokumentSetzen("geteilt", neu);
                 }
             }
             tresor.Entschluesseln();

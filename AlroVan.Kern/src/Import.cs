@@ -275,9 +275,9 @@ public static class Import
         var liste = new List<JsonObject>();
 
         // Eigenes Format: {"lanvedor": ..., "eintraege": [...]}
-        if (doc is JsonObject o && o["lanvedor"] is not null && o["eintraege"] is JsonArray ainfo)
+        if (doc is JsonObject o && o["lanvedor"] is not null && o["eintraege"] is JsonArray eigene)
         {
-            foreach (var item in ainfo.OfType<JsonObject>())
+            foreach (var item in eigene.OfType<JsonObject>())
             {
                 var k = (JsonObject)item.DeepClone();
                 k.Remove("id"); // neue Kennung vergibt die Sammlung selbst
@@ -286,9 +286,9 @@ public static class Import
             return new Ergebnis(liste, "AlroVan", 0);
         }
         // Nur ein Eintrag oder eine Liste davon
-        if (doc is JsonArray aa && aa.OfType<JsonObject>().All(x => x["passwort"] is not null || x["benutzer"] is not null))
+        if (doc is JsonArray einzelne && einzelne.OfType<JsonObject>().All(x => x["passwort"] is not null || x["benutzer"] is not null))
         {
-            foreach (var item in aa.OfType<JsonObject>())
+            foreach (var item in einzelne.OfType<JsonObject>())
             {
                 var k = (JsonObject)item.DeepClone();
                 k.Remove("id");
@@ -386,7 +386,7 @@ public static class Import
                     obj["ordner"] = mitPfad;
                 // The otp string wins over the TimeOtp secret when both are set.
                 if (feldmap.TryGetValue("otp", out var otp) && otp != "") obj["totp"] = otp;
-                else if (feldmap.TryGetValue("TimeOtp-Secret-Base32", out var tidy) && tidy != "") obj["totp"] = tidy;
+                else if (feldmap.TryGetValue("TimeOtp-Secret-Base32", out var geheim) && geheim != "") obj["totp"] = geheim;
 
                 // Auto-Type: Tastensequenz und das Fenster, fuer das sie gilt.
                 // Die Platzhalter {USERNAME}/{PASSWORD} werden in die eigenen uebersetzt.

@@ -54,16 +54,16 @@ public sealed class Schnell
     public (byte[]? Roh, int Restversuche) PinPruefen(string pin)
     {
         var d = datei.Lesen();
-        string? roh = (string?)d["pin"];
-        if (roh == null) return (null, 0);
+        string? geschuetzt = (string?)d["pin"];
+        if (geschuetzt == null) return (null, 0);
         try
         {
-            var wo = JsonNode.Parse(Schutz.LesenText(roh, "pin"))!.AsObject();
-            var code = Krypto.PinEntpacken(wo, pin);
+            var paket = JsonNode.Parse(Schutz.LesenText(geschuetzt, "pin"))!.AsObject();
+            var schluessel = Krypto.PinEntpacken(paket, pin);
             // A correct PIN resets the counter.
             d["fehl"] = 0;
             datei.Schreiben(d);
-            return (code, MaxFehl);
+            return (schluessel, MaxFehl);
         }
         catch (CryptographicException)
         {
@@ -103,8 +103,8 @@ public sealed class Schnell
     {
         try
         {
-            string? wo = (string?)datei.Lesen()["hello"];
-            return wo == null ? null : Schutz.Lesen(wo, "hello");
+            string? geschuetzt = (string?)datei.Lesen()["hello"];
+            return geschuetzt == null ? null : Schutz.Lesen(geschuetzt, "hello");
         }
         catch
         {

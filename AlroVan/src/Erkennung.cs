@@ -55,14 +55,14 @@ internal sealed class Erkennung : IDisposable
 
     private void Fokus(object s, AutomationFocusChangedEventArgs e)
     {
-        if (!an() || s is not AutomationElement falsch) return;
+        if (!an() || s is not AutomationElement element) return;
         try
         {
-            var info = falsch.Current;
+            var info = element.Current;
             // Only enabled password fields in other processes count; this program's own fields
             // never trigger.
             if (!info.IsPassword || !info.IsEnabled || info.ProcessId == Environment.ProcessId) return;
-            var id = falsch.GetRuntimeId();
+            var id = element.GetRuntimeId();
             // The same field, by runtime id, is reported once per 20 seconds, so focus bouncing
             // back does not report it again.
             if (letzteId != null && id.SequenceEqual(letzteId) && DateTime.UtcNow - letzteZeit < TimeSpan.FromSeconds(20))
@@ -70,10 +70,10 @@ internal sealed class Erkennung : IDisposable
             letzteId = id;
             letzteZeit = DateTime.UtcNow;
             var fenster = Tippen.GetForegroundWindow();
-            var (prozess, name) = Tippen.Prozess(fenster);
+            var (pid, name) = Tippen.Prozess(fenster);
             // The foreground window can belong to another process; the name then comes from the
             // field's process, or stays unchanged if that lookup fails.
-            if (prozess != info.ProcessId)
+            if (pid != info.ProcessId)
             {
                 try { name = System.Diagnostics.Process.GetProcessById(info.ProcessId).ProcessName; } catch { }
             }
@@ -88,13 +88,13 @@ internal sealed class Erkennung : IDisposable
             var fenstertext = "";
             try
             {
-                var inhalt = Oberstes(falsch)?.FindAll(TreeScope.Descendants,
+                var inhalt = Oberstes(element)?.FindAll(TreeScope.Descendants,
                     new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.Text));
                 // The first 12 text elements give context; any failure leaves the text empty.
                 if (inhalt is not null) fenstertext = string.Join(" ", inhalt.Cast<AutomationElement>().Take(12).Select(x => x.Current.Name));
             }
             catch { }
-            gefunden(new Fund(falsch, fenster, Tippen.Titel(fenster), name, rahmen, fenstertext));
+            gefunden(new Fund(element, fenster, Tippen.Titel(fenster), name, rahmen, fenstertext));
         }
         catch { }
     }
@@ -109,11 +109,11 @@ internal sealed class Erkennung : IDisposable
     {
         var baum = TreeWalker.ControlViewWalker;
         var wurzel = AutomationElement.RootElement;
-        AutomationElement? melde = el, vorher = null;
+        AutomationElement? aktuell = el, vorher = null;
         // Climbs at most 40 levels and returns the element just below the desktop root; for the
         // root itself, null.
-        for (int i = 0; i < 40 && melde != null && !Automation.Compare(melde, wurzel); i++)
-        { vorher = melde; melde = baum.GetParent(melde); }
+        for (int i = 0; i < 40 && aktuell != null && !Automation.Compare(aktuell, wurzel); i++)
+        { vorher = aktuell; aktuell = baum.GetParent(aktuell); }
         return vorher;
     }
 

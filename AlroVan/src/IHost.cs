@@ -1,7 +1,7 @@
 namespace AlroVan;
 
-/// <summary>Der dünne Rand zwischen der Nachrichten-Behandlung (<see cref="AppCore"/>) und der konkreten
-/// Oberfläche. Der Webview2-Host (<see cref="Programm"/>) und das Native Messaging übergeben je eine
+/// <summary>Der dünne Rand zwischen der Nachrichten-Behandlung (<see cref="Dienst"/>) und der konkreten
+/// Oberfläche. Der Webview2-Host (<see cref="Hauptfenster"/>) und das Native Messaging übergeben je eine
 /// Implementierung; alles dazwischen – Geschäftslogik, Fenster- und Schreibtechnik, Einstellungen,
 /// Dateigespräche – lebt einmal und gilt für beide. Bewusst schmaler Vertrag: nur was die Nachrichten-
 /// Behandlung tatsächlich braucht.</summary>
