@@ -82,6 +82,10 @@ public sealed class JsonDatei
     {
         lock (sperre) return Lesen()[k] is JsonValue v && v.TryGetValue<int>(out var n) ? n : standard;
     }
+    public long Zahl(string k, long standard)
+    {
+        lock (sperre) return Lesen()[k] is JsonValue v && v.TryGetValue<long>(out var n) ? n : standard;
+    }
 
     public void Setzen(string k, JsonNode? wert)
     {

@@ -22,7 +22,7 @@ public sealed class Zweitfaktor
     /// </summary>
     public bool Aktiv => datei.Schalter("an", false) && datei.Text("geheim") != "";
     public string Konto => datei.Text("konto");
-    public long Seit => datei.Lesen()["seit"] is JsonValue v && v.TryGetValue<long>(out var n) ? n : 0;
+    public long Seit => datei.Zahl("seit", 0L);
 
     /// <summary>
     /// RFC 4648 Base32 without '=' padding; 20 bytes are 160 bits, which give exactly 32 characters
@@ -84,7 +84,7 @@ public sealed class Zweitfaktor
         try { geheim = Schutz.LesenText(datei.Text("geheim"), "zweitfaktor"); }
         catch { return false; }
         // A missing or non-numeric value falls back to -1, which accepts any step.
-        var letzter = (datei.Lesen()["letzter"] is JsonValue wert && wert.TryGetValue<long>(out var n)) ? n : -1L;
+        var letzter = datei.Zahl("letzter", -1L);
         if (!Passt(geheim, code, letzter, out var schritt)) return false;
         // The step is persisted so the same code is refused after a restart too.
         datei.Setzen("letzter", schritt);
